@@ -408,7 +408,7 @@ namespace TordaRo.UI
                 try
                 {
                     // Step 1: find the instances.
-                    foundInstances = await Task.Run(() => SqlServerDiscovery.FindInstances(token: closing.Token));
+                    foundInstances = await Task.Run(() => SqlServerDiscovery.FindInstances(null, closing.Token));
                     if (foundInstances.Count == 0)
                     {
                         ShowDetails(new List<DiscoveredServer>());
@@ -418,7 +418,7 @@ namespace TordaRo.UI
 
                     // Step 2: look for the ERP database on the instances with the Windows login.
                     var windows = new ErpConnectionSettings { WindowsAuthentication = true, ConnectTimeoutSeconds = 15 };
-                    var results = await Task.Run(() => SqlServerDiscovery.ProbeErpFirst(foundInstances, windows, SelectedProvider, token: closing.Token));
+                    var results = await Task.Run(() => SqlServerDiscovery.ProbeErpFirst(foundInstances, windows, SelectedProvider, cancellation: closing.Token));
                     Evaluate(results, windows, popup);
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
@@ -461,7 +461,7 @@ namespace TordaRo.UI
             SetSearching("Σύνδεση με τον χρήστη SQL «" + login.User + "»…", "Περιμένετε λίγα δευτερόλεπτα.");
             try
             {
-                var results = await Task.Run(() => SqlServerDiscovery.ProbeErpFirst(foundInstances, login, SelectedProvider, token: closing.Token));
+                var results = await Task.Run(() => SqlServerDiscovery.ProbeErpFirst(foundInstances, login, SelectedProvider, cancellation: closing.Token));
                 Evaluate(results, login, popup: true);
             }
             catch (Exception ex)

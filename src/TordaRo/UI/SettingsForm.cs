@@ -475,7 +475,7 @@ namespace TordaRo.UI
             }
             catch (ErpException ex)
             {
-                ShowConnectionError(ex, showErrors: true);
+                ShowConnectionError(ex, dialog: true);
             }
             finally
             {
