@@ -80,7 +80,7 @@ namespace TordaRo.UI
         /// not ticked. These would otherwise vanish without a word.
         /// </summary>
         public List<ErpDocument> UnmappedDocuments =>
-            Result?.Documents.Where(d => !d.Included && !Locked(d) && d.Code == null).ToList() ?? new List<ErpDocument>();
+            Result?.Documents.Where(d => !d.Included && !Locked(d) && d.Code == null && d.CodeSource != CodeSource.User).ToList() ?? new List<ErpDocument>();
 
         public int DocumentsWithNotes => Result?.Documents.Count(d => d.Notes.Count > 0 && !Locked(d)) ?? 0;
 
