@@ -121,9 +121,6 @@ namespace SqlServerStandIn
                     else if (ifStatement.ElseStatement != null) Run(ifStatement.ElseStatement, sink);
                     else sink(null);
                     break;
-                case BeginEndBlockStatement block:
-                    foreach (var inner in block.StatementList.Statements) Run(inner, sink);
-                    break;
                 default:
                     throw Unsupported(statement);
             }
@@ -140,7 +137,7 @@ namespace SqlServerStandIn
 
             var source = q.FromClause == null
                 ? new Source { Cols = new List<Col>(), Rows = c => new[] { new object[0] } }
-                : From(q.FromClause.TableReferences, outer);
+                : q.FromClause.TableReferences.Count == 1 ? From(q.FromClause.TableReferences[0], outer) : throw Unsupported(q.FromClause, "FROM list");
             var scope = new Scope { Cols = source.Cols, Outer = outer };
             var where = q.WhereClause == null ? null : Predicate(q.WhereClause.SearchCondition, scope);
             scope.Aggs = new List<(string, Ex)>();
@@ -239,28 +236,12 @@ namespace SqlServerStandIn
             }
         }
 
-        private Source From(IList<TableReference> references, Scope outer)
-        {
-            Source result = null;
-            foreach (var reference in references)
-            {
-                var next = From(reference, outer);
-                result = result == null ? next : Join(result, next, null, false, outer);
-            }
-            return result;
-        }
-
         private Source From(TableReference reference, Scope outer)
         {
             switch (reference)
             {
                 case NamedTableReference named:
                     return Named(named);
-                case QueryDerivedTable derived:
-                    {
-                        var query = CompileQuery(derived.QueryExpression, outer);
-                        return Derived(query, derived.Alias.Value, derived.Columns);
-                    }
                 case JoinParenthesisTableReference parenthesis:
                     return From(parenthesis.Join, outer);
                 case QualifiedJoin join when join.QualifiedJoinType == QualifiedJoinType.Inner || join.QualifiedJoinType == QualifiedJoinType.LeftOuter:
@@ -271,8 +252,6 @@ namespace SqlServerStandIn
                         var on = Predicate(join.SearchCondition, new Scope { Cols = cols, Outer = outer });
                         return Join(left, right, on, join.QualifiedJoinType == QualifiedJoinType.LeftOuter, outer, EquiKey(join.SearchCondition, left.Cols, right.Cols));
                     }
-                case UnqualifiedJoin join when join.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin:
-                    return Join(From(join.FirstTableReference, outer), From(join.SecondTableReference, outer), null, false, outer);
                 case UnqualifiedJoin join when join.SecondTableReference is QueryDerivedTable applied:
                     {
                         var left = From(join.FirstTableReference, outer);
@@ -379,14 +358,12 @@ namespace SqlServerStandIn
                         () => server.Sessions().Select(s => new object[] { (short)s.Id, s.LoginTime, s.Host, s.Program, s.Login,
                             s == session ? "running" : "sleeping", (short)s.Database.Id, true }));
                 case "information_schema.columns":
-                    return Make(new[] { "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME", "ORDINAL_POSITION", "IS_NULLABLE", "DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH", "NUMERIC_PRECISION", "NUMERIC_SCALE" },
-                        new[] { sys, sys, sys, sys, SqlType.Int, new SqlType(K.VarChar, 3), sys, SqlType.Int, SqlType.TinyInt, SqlType.Int },
+                    return Make(new[] { "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME", "ORDINAL_POSITION", "IS_NULLABLE", "DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH" },
+                        new[] { sys, sys, sys, sys, SqlType.Int, new SqlType(K.VarChar, 3), sys, SqlType.Int },
                         () => db.Tables.Values.SelectMany(t => t.Columns.Select((c, i) => new object[]
                         {
                             db.Name, "dbo", t.Name, c.Name, i + 1, c.Nullable ? "YES" : "NO", c.Type.Name,
                             c.Type.IsString || c.Type.IsBinary ? (object)c.Type.Length : null,
-                            c.Type.IsNumeric ? (object)(byte)(c.Type.Kind == K.Decimal || c.Type.Kind == K.Numeric ? c.Type.Precision : c.Type.ByteLength * 2 + 1) : null,
-                            c.Type.IsExact ? (object)(int)c.Type.Scale : null,
                         })));
             }
             if (!Same(schema, "dbo") || !db.Tables.TryGetValue(name.BaseIdentifier.Value, out var table)) throw invalid;
@@ -441,17 +418,6 @@ namespace SqlServerStandIn
                         var x = Scalar(isNull.Expression, scope);
                         return c => (x.Eval(c) == null) != isNull.IsNot;
                     }
-                case BooleanTernaryExpression between when between.TernaryExpressionType == BooleanTernaryExpressionType.Between:
-                    {
-                        var x = Scalar(between.FirstExpression, scope);
-                        var lo = Scalar(between.SecondExpression, scope);
-                        var hi = Scalar(between.ThirdExpression, scope);
-                        return c =>
-                        {
-                            object v = x.Eval(c), a = lo.Eval(c), b = hi.Eval(c);
-                            return v == null || a == null || b == null ? (bool?)null : Values.Compare(v, a) >= 0 && Values.Compare(v, b) <= 0;
-                        };
-                    }
                 case InPredicate inPredicate:
                     {
                         var x = Scalar(inPredicate.Expression, scope);
@@ -494,25 +460,18 @@ namespace SqlServerStandIn
                             return not ? !found : found;
                         };
                     }
-                case LikePredicate like:
+                case LikePredicate like when like.EscapeExpression == null:
                     {
                         var x = Scalar(like.FirstExpression, scope);
                         var pattern = Scalar(like.SecondExpression, scope);
-                        var escape = like.EscapeExpression == null ? null : Scalar(like.EscapeExpression, scope);
                         return c =>
                         {
                             var v = x.Eval(c);
                             var p = pattern.Eval(c);
                             if (v == null || p == null) return null;
-                            var e = escape == null ? null : Values.Text(escape.Eval(c));
-                            bool match = LikeRegex(Values.Text(p), e).IsMatch(Values.Text(v).TrimEnd(' '));
+                            bool match = LikeRegex(Values.Text(p)).IsMatch(Values.Text(v).TrimEnd(' '));
                             return match != like.NotDefined;
                         };
-                    }
-                case ExistsPredicate exists:
-                    {
-                        var query = CompileQuery(exists.Subquery.QueryExpression, scope);
-                        return c => query.Run(c).Count > 0;
                     }
                 default:
                     throw Unsupported(expression, "condition");
@@ -521,17 +480,16 @@ namespace SqlServerStandIn
 
         private static readonly Dictionary<string, Regex> LikeCache = new Dictionary<string, Regex>();
 
-        private static Regex LikeRegex(string pattern, string escape)
+        private static Regex LikeRegex(string pattern)
         {
             lock (LikeCache)
             {
-                if (LikeCache.TryGetValue(pattern + "\0" + escape, out var cached)) return cached;
+                if (LikeCache.TryGetValue(pattern, out var cached)) return cached;
                 var sb = new StringBuilder("^");
                 for (int i = 0; i < pattern.Length; i++)
                 {
                     char ch = pattern[i];
-                    if (escape != null && escape.Length > 0 && ch == escape[0] && i + 1 < pattern.Length) sb.Append(Regex.Escape(pattern[++i].ToString()));
-                    else if (ch == '%') sb.Append(".*");
+                    if (ch == '%') sb.Append(".*");
                     else if (ch == '_') sb.Append('.');
                     else if (ch == '[' && pattern.IndexOf(']', i + 1) > i + 1)
                     {
@@ -543,7 +501,7 @@ namespace SqlServerStandIn
                     else sb.Append(Regex.Escape(ch.ToString()));
                 }
                 var regex = new Regex(sb.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
-                return LikeCache[pattern + "\0" + escape] = regex;
+                return LikeCache[pattern] = regex;
             }
         }
 
@@ -612,43 +570,17 @@ namespace SqlServerStandIn
                     return Arithmetic(Scalar(binary.FirstExpression, scope), Scalar(binary.SecondExpression, scope), binary.BinaryExpressionType == BinaryExpressionType.Subtract);
                 case ConvertCall convert:
                     return Converted(Scalar(convert.Parameter, scope), TypeOf(convert.DataType, true));
-                case CastCall cast:
-                    return Converted(Scalar(cast.Parameter, scope), TypeOf(cast.DataType, true));
                 case NullIfExpression nullIf:
                     {
                         var x = Scalar(nullIf.FirstExpression, scope);
                         var y = Scalar(nullIf.SecondExpression, scope);
                         return new Ex { Type = x.Type, Eval = c => { var a = x.Eval(c); var b = a == null ? null : y.Eval(c); return b != null && Values.Compare(a, b) == 0 ? null : a; } };
                     }
-                case CoalesceExpression coalesce:
-                    return FirstNotNull(coalesce.Expressions.Select(e => Scalar(e, scope)).ToList(), null);
                 case SearchedCaseExpression searched:
                     {
                         var whens = searched.WhenClauses.Select(w => (When: Predicate(w.WhenExpression, scope), Then: Scalar(w.ThenExpression, scope))).ToList();
                         return Case(whens.Select(w => w.Then).ToList(), searched.ElseExpression == null ? null : Scalar(searched.ElseExpression, scope),
                             c => whens.FindIndex(w => w.When(c) == true));
-                    }
-                case SimpleCaseExpression simple:
-                    {
-                        var input = Scalar(simple.InputExpression, scope);
-                        var whens = simple.WhenClauses.Select(w => (When: Scalar(w.WhenExpression, scope), Then: Scalar(w.ThenExpression, scope))).ToList();
-                        return Case(whens.Select(w => w.Then).ToList(), simple.ElseExpression == null ? null : Scalar(simple.ElseExpression, scope),
-                            c => { var v = input.Eval(c); return v == null ? -1 : whens.FindIndex(w => { var x = w.When.Eval(c); return x != null && Values.Compare(v, x) == 0; }); });
-                    }
-                case ScalarSubquery subquery:
-                    {
-                        var query = CompileQuery(subquery.QueryExpression, scope);
-                        if (query.Cols.Count != 1) throw new SqlError(116, "Only one expression can be specified in the select list when the subquery is not introduced with EXISTS.");
-                        return new Ex
-                        {
-                            Type = query.Cols[0].Type,
-                            Eval = c =>
-                            {
-                                var rows = query.Run(c);
-                                if (rows.Count > 1) throw new SqlError(512, "Subquery returned more than 1 value. This is not permitted when the subquery follows =, !=, <, <= , >, >= or when the subquery is used as an expression.");
-                                return rows.Count == 0 ? null : rows[0][0];
-                            },
-                        };
                     }
                 case FunctionCall call when call.CallTarget == null && call.OverClause == null:
                     return Function(call, scope);

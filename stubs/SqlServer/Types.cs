@@ -209,7 +209,7 @@ namespace SqlServerStandIn
                     case K.Binary: case K.VarBinary: case K.Image:
                         {
                             byte[] bytes = v is byte[] bb ? bb : v is string sb ? Encoding.GetEncoding(1253).GetBytes(sb)
-                                : v is Guid g ? g.ToByteArray() : Big(v);
+                                : ((Guid)v).ToByteArray();
                             if (t.Length > 0 && bytes.Length > t.Length) bytes = bytes.Take(t.Length).ToArray();
                             if (t.Kind == K.Binary && !forCompare && bytes.Length < t.Length) Array.Resize(ref bytes, t.Length);
                             return bytes;
@@ -241,14 +241,6 @@ namespace SqlServerStandIn
             if (v is decimal || v is double) return Math.Truncate(System.Convert.ToDecimal(v));
             if (v is DateTime || v is Guid || v is byte[]) throw new InvalidCastException();
             return v;
-        }
-
-        private static byte[] Big(object v)
-        {
-            var b = BitConverter.GetBytes(System.Convert.ToInt64(Integral(v)));
-            Array.Reverse(b);
-            int size = v is byte ? 1 : v is short ? 2 : v is int ? 4 : 8;
-            return b.Skip(8 - size).ToArray();
         }
 
         private static DateTime ParseDate(string s)
