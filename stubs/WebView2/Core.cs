@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using PuppeteerSharp;
 
 namespace Microsoft.Web.WebView2.Core
@@ -328,6 +329,7 @@ namespace Microsoft.Web.WebView2.Core
                 page.FrameNavigated += core.OnFrameNavigated;
                 page.DOMContentLoaded += core.OnDomContentLoaded;
                 page.Load += core.OnLoad;
+                page.Dialog += core.OnDialog;
                 await page.SetRequestInterceptionAsync(true).ConfigureAwait(false);
             }
             catch
@@ -425,6 +427,7 @@ namespace Microsoft.Web.WebView2.Core
             lock (gate)
             {
                 posts = posts.ContinueWith(_ => page.EvaluateFunctionAsync("j => { const w = window.chrome && window.chrome.webview; if (w) w.__receive(j); }", webMessageAsJson)).Unwrap();
+                Forget(posts);
             }
         }
 
@@ -452,16 +455,38 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         // Events come on the UI thread (the SynchronizationContext that created the control), as WebView2's do.
-        private Task Raise<T>(EventHandler<T> handler, T args)
+        private Task Post(Action action)
         {
             var done = new TaskCompletionSource<bool>();
             SendOrPostCallback call = _ =>
             {
-                try { if (!closed) handler?.Invoke(this, args); }
+                try { if (!closed) action(); }
                 finally { done.TrySetResult(true); }
             };
             if (ui != null) ui.Post(call, null); else ThreadPool.QueueUserWorkItem(s => call(s));
             return done.Task;
+        }
+
+        private Task Raise<T>(EventHandler<T> handler, T args)
+        {
+            return Post(() => handler?.Invoke(this, args));
+        }
+
+        // alert/confirm/prompt: WebView2's default dialogs are message boxes that the user answers.
+        private void OnDialog(object sender, DialogEventArgs e)
+        {
+            Dialog d = e.Dialog;
+            Post(() =>
+            {
+                bool ok = d.DialogType == DialogType.BeforeUnload;
+                if (!ok && Settings.AreDefaultScriptDialogsEnabled)
+                {
+                    string title = (System.Uri.TryCreate(Source, UriKind.Absolute, out Uri u) ? u.Authority : Source) + " says";
+                    var buttons = d.DialogType == DialogType.Alert ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel;
+                    ok = MessageBox.Show(d.Message, title, buttons) == DialogResult.OK;
+                }
+                Forget(ok ? d.Accept(d.DefaultValue) : d.Dismiss());
+            });
         }
 
         private object OnPosted(string json, string source)
