@@ -294,7 +294,9 @@ namespace Microsoft.Web.WebView2.Core
   window.chrome = window.chrome || {};
   Object.defineProperty(window.chrome, 'webview', { value: wv, enumerable: true });
 })();";
-        private const string ToJson = "r => { try { const j = JSON.stringify(r); return j === undefined ? 'null' : j; } catch (e) { return 'null'; } }";
+        private const string ToJson = "function (r) { try { const j = JSON.stringify(r); return j === undefined ? 'null' : j; } catch (e) { return 'null'; } }";
+
+        private static readonly JsonSerializerOptions Relaxed = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         private sealed class Nav { public ulong Id; public bool User, Committed, Done; public int Status; }
 
@@ -353,6 +355,10 @@ namespace Microsoft.Web.WebView2.Core
 
         internal IPage Page { get { return page; } }
 
+        internal bool DialogOpen { get; private set; }
+
+        internal bool Navigating { get { Nav nav = current; return nav != null && !nav.Done; } }
+
         public void Navigate(string uri)
         {
             if (!System.Uri.TryCreate(uri, UriKind.Absolute, out Uri parsed))
@@ -370,7 +376,7 @@ namespace Microsoft.Web.WebView2.Core
                 nav.Committed = true;
                 Raise(NavigationStarting, new CoreWebView2NavigationStartingEventArgs(uri, nav.Id, true, false));
             }
-            Forget(page.Client.SendAsync("Page.navigate", new Dictionary<string, object> { ["url"] = parsed.AbsoluteUri }));
+            Forget(Cdp("Page.navigate", "url", parsed.AbsoluteUri));
         }
 
         public void Stop()
@@ -389,18 +395,43 @@ namespace Microsoft.Web.WebView2.Core
 
         public async Task<string> ExecuteScriptAsync(string javaScript)
         {
+            // Runtime.evaluate in the top document, not waiting for a returned promise (as WebView2), then JSON.stringify.
             try
             {
-                IJSHandle result = await page.EvaluateExpressionHandleAsync(javaScript).ConfigureAwait(false);
-                string json = await result.EvaluateFunctionAsync<string>(ToJson).ConfigureAwait(false);
-                Forget(result.DisposeAsync().AsTask());
-                return json ?? "null";
+                JsonElement r = await Cdp("Runtime.evaluate", "expression", javaScript).ConfigureAwait(false);
+                JsonElement result = r.GetProperty("result");
+                if (r.TryGetProperty("exceptionDetails", out _))
+                {
+                    return "null";
+                }
+                if (!result.TryGetProperty("objectId", out JsonElement id))
+                {
+                    if (!result.TryGetProperty("value", out JsonElement value))
+                    {
+                        return "null";
+                    }
+                    return value.ValueKind == JsonValueKind.String ? JsonSerializer.Serialize(value.GetString(), Relaxed) : value.GetRawText();
+                }
+                var target = new Dictionary<string, object> { ["objectId"] = id.GetString() };
+                JsonElement json = await Cdp("Runtime.callFunctionOn", "functionDeclaration", ToJson, "objectId", id.GetString(), "arguments", new[] { target }, "returnByValue", true).ConfigureAwait(false);
+                Forget(page.Client.SendAsync("Runtime.releaseObject", target));
+                return json.GetProperty("result").GetProperty("value").GetString();
             }
-            catch (PuppeteerException)
+            catch (Exception ex) when (ex is PuppeteerException || ex is KeyNotFoundException || ex is InvalidOperationException)
             {
                 // A script that throws (or a document that went away) gives "null", as in WebView2.
                 return "null";
             }
+        }
+
+        private Task<JsonElement> Cdp(string method, params object[] pairs)
+        {
+            var args = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                args[(string)pairs[i]] = pairs[i + 1];
+            }
+            return page.Client.SendAsync<JsonElement>(method, args);
         }
 
         public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
@@ -476,6 +507,7 @@ namespace Microsoft.Web.WebView2.Core
         private void OnDialog(object sender, DialogEventArgs e)
         {
             Dialog d = e.Dialog;
+            DialogOpen = true;
             Post(() =>
             {
                 bool ok = d.DialogType == DialogType.BeforeUnload;
@@ -485,6 +517,7 @@ namespace Microsoft.Web.WebView2.Core
                     var buttons = d.DialogType == DialogType.Alert ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel;
                     ok = MessageBox.Show(d.Message, title, buttons) == DialogResult.OK;
                 }
+                DialogOpen = false;
                 Forget(ok ? d.Accept(d.DefaultValue) : d.Dismiss());
             });
         }

@@ -2,8 +2,10 @@
 // Core stand-in. Chromium runs headless, so the control shows a picture of the page, taken after each navigation and
 // every second while visible, scaled to the control; it does not take mouse or keyboard input.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -171,8 +173,8 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 != null)
             {
                 Color c = defaultBackgroundColor;
-                var color = new { r = c.R, g = c.G, b = c.B, a = c.A / 255.0 };
-                CoreWebView2.Forget(CoreWebView2.Page.Client.SendAsync("Emulation.setDefaultBackgroundColorOverride", new { color }));
+                var color = new Dictionary<string, object> { ["r"] = c.R, ["g"] = c.G, ["b"] = c.B, ["a"] = c.A / 255.0 };
+                CoreWebView2.Forget(CoreWebView2.Page.Client.SendAsync("Emulation.setDefaultBackgroundColorOverride", new Dictionary<string, object> { ["color"] = color }));
             }
         }
 
@@ -188,14 +190,22 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private async void Snapshot()
         {
-            if (shooting || CoreWebView2 == null || IsDisposed)
+            if (shooting || CoreWebView2 == null || CoreWebView2.DialogOpen || CoreWebView2.Navigating || IsDisposed)
             {
                 return;
             }
             shooting = true;
             try
             {
-                byte[] data = await CoreWebView2.Page.ScreenshotDataAsync(new ScreenshotOptions { Type = ScreenshotType.Jpeg, Quality = 80 });
+                // A capture can hang (behind a script dialog, or across a navigation): give it two seconds.
+                var format = new Dictionary<string, object> { ["format"] = "jpeg", ["quality"] = 80 };
+                Task<JsonElement> capture = CoreWebView2.Page.Client.SendAsync<JsonElement>("Page.captureScreenshot", format);
+                CoreWebView2.Forget(capture);
+                if (await Task.WhenAny(capture, Task.Delay(2000)) != capture)
+                {
+                    return;
+                }
+                byte[] data = Convert.FromBase64String((await capture).GetProperty("data").GetString());
                 using (var stream = new MemoryStream(data))
                 using (Image image = Image.FromStream(stream))
                 {
