@@ -47,7 +47,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2Environment
     {
         // One browser process per user data folder, shared by its WebViews and closed with the last one (as WebView2 does).
-        private sealed class Host { public Task<IBrowser> Browser; public int Views; }
+        private sealed class Host { public Task<IBrowser> Browser; public int Views; public Task Closed = Task.CompletedTask; }
         private static readonly Dictionary<string, Host> hosts = new Dictionary<string, Host>();
         private static readonly Dictionary<string, string> versions = new Dictionary<string, string>();
         private readonly string browserPath;
@@ -61,7 +61,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     foreach (Host h in hosts.Values)
                     {
-                        try { if (h.Browser.Status == TaskStatus.RanToCompletion) h.Browser.Result.Process?.Kill(); } catch { }
+                        try { if (h.Browser?.Status == TaskStatus.RanToCompletion) h.Browser.Result.Process?.Kill(); } catch { }
                     }
                 }
             };
@@ -151,8 +151,10 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        private Task<IBrowser> LaunchAsync()
+        private async Task<IBrowser> LaunchAsync(Task previousClosed)
         {
+            // The folder's previous browser must be gone first, or the new one would hand over to it and quit.
+            await previousClosed.ConfigureAwait(false);
             string dir = Path.Combine(UserDataFolder, "EBWebView");
             Directory.CreateDirectory(dir);
             var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run" };
@@ -165,7 +167,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 args.AddRange(options.AdditionalBrowserArguments.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             }
-            return Puppeteer.LaunchAsync(new LaunchOptions { ExecutablePath = browserPath, Headless = true, UserDataDir = dir, Args = args.ToArray() });
+            return await Puppeteer.LaunchAsync(new LaunchOptions { ExecutablePath = browserPath, Headless = true, UserDataDir = dir, Args = args.ToArray() }).ConfigureAwait(false);
         }
 
         internal async Task<IPage> NewPageAsync()
@@ -175,7 +177,11 @@ namespace Microsoft.Web.WebView2.Core
             {
                 if (!hosts.TryGetValue(UserDataFolder, out host))
                 {
-                    hosts[UserDataFolder] = host = new Host { Browser = LaunchAsync() };
+                    hosts[UserDataFolder] = host = new Host();
+                }
+                if (host.Browser == null)
+                {
+                    host.Browser = LaunchAsync(host.Closed);
                 }
                 host.Views++;
             }
@@ -199,8 +205,9 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     return;
                 }
-                hosts.Remove(UserDataFolder);
-                host.Browser.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.CloseAsync(); });
+                host.Closed = host.Browser.ContinueWith(t => t.Status == TaskStatus.RanToCompletion ? t.Result.CloseAsync() : Task.CompletedTask).Unwrap()
+                    .ContinueWith(t => { var ignored = t.Exception; });
+                host.Browser = null;
             }
         }
     }
