@@ -1,13 +1,26 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using TordaRo.Core;
 
 namespace TordaRo.Update
 {
+    /// <summary>Το αρχείο ενημερώσεων: {"version": "1.0.1", "url": "TordaRo-1.0.1.zip", "notes": "…", "mandatory": false}.</summary>
+    [DataContract]
     internal sealed class UpdateManifest
     {
-        public string Version { get; set; }
-        public string Notes { get; set; }
+        [DataMember(Name = "version")] public string Version { get; set; }
+        /// <summary>Η διεύθυνση του zip, απόλυτη ή σχετική με το αρχείο ενημερώσεων.</summary>
+        [DataMember(Name = "url")] public string Url { get; set; }
+        [DataMember(Name = "notes")] public string Notes { get; set; }
+        [DataMember(Name = "mandatory")] public bool Mandatory { get; set; }
     }
 
     internal sealed class UpdateCheckResult
@@ -15,13 +28,207 @@ namespace TordaRo.Update
         public UpdateManifest Manifest { get; set; }
         public bool IsNewer { get; set; }
         public bool IsMandatory { get; set; }
+        public Uri DownloadUri { get; set; }
     }
 
+    /// <summary>Έλεγχος, λήψη και εγκατάσταση νέας έκδοσης.</summary>
     internal static class Updater
     {
-        public static Task<UpdateCheckResult> CheckAsync(string manifestUrl, CancellationToken token) { throw new NotImplementedException(); }
-        public static Task<string> DownloadAsync(UpdateCheckResult result, IProgress<int> progress, CancellationToken token) { throw new NotImplementedException(); }
-        public static bool CanReplaceExe { get { throw new NotImplementedException(); } }
-        public static void InstallAndRestart(string zip, bool restart) { throw new NotImplementedException(); }
+        private static HttpClient NewClient()
+        {
+            var client = new HttpClient();
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("TordaRo/" + AppInfo.VersionText);
+            return client;
+        }
+
+        /// <summary>Διαβάζει το αρχείο ενημερώσεων και το συγκρίνει με την έκδοση που τρέχει.</summary>
+        public static async Task<UpdateCheckResult> CheckAsync(string manifestUrl, CancellationToken token)
+        {
+            using (HttpClient client = NewClient())
+            using (HttpResponseMessage response = await client.GetAsync(new Uri(manifestUrl, UriKind.Absolute), token).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                string text = (await response.Content.ReadAsStringAsync().ConfigureAwait(false)).TrimStart('\uFEFF');
+                UpdateManifest manifest;
+                try
+                {
+                    manifest = Json.Parse<UpdateManifest>(text);
+                }
+                catch (SerializationException ex)
+                {
+                    throw new InvalidDataException("Το αρχείο ενημερώσεων δεν είναι έγκυρο JSON: " + ex.Message, ex);
+                }
+                Version version;
+                if (manifest == null || !System.Version.TryParse((manifest.Version ?? "").Trim().TrimStart('v', 'V'), out version) || string.IsNullOrWhiteSpace(manifest.Url))
+                {
+                    throw new InvalidDataException("Το αρχείο ενημερώσεων δεν έχει έγκυρη έκδοση (version) και διεύθυνση (url).");
+                }
+                bool newer = Full(version) > Full(System.Version.Parse(AppInfo.VersionText));
+                return new UpdateCheckResult
+                {
+                    Manifest = manifest,
+                    IsNewer = newer,
+                    IsMandatory = newer && manifest.Mandatory,
+                    DownloadUri = new Uri(response.RequestMessage.RequestUri, manifest.Url.Trim())
+                };
+            }
+        }
+
+        private static Version Full(Version v)
+        {
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+        }
+
+        /// <summary>Κατεβάζει το zip της ενημέρωσης σε προσωρινό φάκελο· επιστρέφει τη διαδρομή του.</summary>
+        public static async Task<string> DownloadAsync(UpdateCheckResult result, IProgress<int> progress, CancellationToken token)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "TordaRo-update");
+            try
+            {
+                Directory.Delete(folder, true);
+            }
+            catch (IOException)
+            {
+            }
+            Directory.CreateDirectory(folder);
+            string zip = Path.Combine(folder, "TordaRo-" + result.Manifest.Version.Trim() + ".zip");
+            using (HttpClient client = NewClient())
+            using (HttpResponseMessage response = await client.GetAsync(result.DownloadUri, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                long? length = response.Content.Headers.ContentLength;
+                using (Stream input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                using (FileStream output = File.Create(zip))
+                {
+                    var buffer = new byte[81920];
+                    long done = 0;
+                    int read, reported = -1;
+                    while ((read = await input.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
+                    {
+                        await output.WriteAsync(buffer, 0, read, token).ConfigureAwait(false);
+                        done += read;
+                        int percent = length > 0 ? (int)(done * 100 / length.Value) : 0;
+                        if (percent != reported && progress != null)
+                        {
+                            progress.Report(reported = percent);
+                        }
+                    }
+                }
+            }
+            Log.Info("Update " + result.Manifest.Version + " downloaded from " + result.DownloadUri + ".");
+            return zip;
+        }
+
+        /// <summary>Αν ο φάκελος της εφαρμογής δέχεται αλλαγές χωρίς δικαιώματα Διαχειριστή.</summary>
+        public static bool CanReplaceExe
+        {
+            get
+            {
+                try
+                {
+                    string probe = Path.Combine(Path.GetDirectoryName(AppPaths.ExePath), ".write-test-" + Guid.NewGuid().ToString("N"));
+                    using (File.Create(probe, 1, FileOptions.DeleteOnClose))
+                    {
+                    }
+                    return true;
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Αποσυμπιέζει το zip πάνω στον φάκελο της εφαρμογής (ή στον <paramref name="folder"/>) και, όταν ζητηθεί,
+        /// ξεκινά ξανά την εφαρμογή. Τα παλιά αρχεία μετονομάζονται πρώτα (ένα exe σε χρήση δεν αντικαθίσταται στα
+        /// Windows) και επιστρέφουν στη θέση τους αν η αποσυμπίεση αποτύχει.
+        /// </summary>
+        public static void InstallAndRestart(string zip, bool restart, string folder = null)
+        {
+            folder = Path.GetFullPath(folder ?? Path.GetDirectoryName(AppPaths.ExePath));
+            string root = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            foreach (string leftover in Directory.GetFiles(folder, "*.update-old", SearchOption.AllDirectories))
+            {
+                TryDelete(leftover);
+            }
+
+            var aside = new List<KeyValuePair<string, string>>();
+            var written = new List<string>();
+            string stamp = "." + DateTime.Now.Ticks + ".update-old";
+            using (ZipArchive archive = ZipFile.OpenRead(zip))
+            {
+                // Ένας κοινός φάκελος για όλα τα αρχεία του zip (π.χ. "TordaRo/…") παραλείπεται.
+                List<ZipArchiveEntry> entries = archive.Entries.ToList();
+                string top = entries.Count > 0 ? entries[0].FullName.Replace('\\', '/').Split('/')[0] + "/" : null;
+                int skip = top != null && entries.All(e => e.FullName.Replace('\\', '/').StartsWith(top, StringComparison.Ordinal)) ? top.Length : 0;
+                try
+                {
+                    foreach (ZipArchiveEntry entry in entries)
+                    {
+                        string name = entry.FullName.Replace('\\', '/').Substring(skip);
+                        string path = Path.GetFullPath(Path.Combine(folder, name));
+                        if (!(path + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new InvalidDataException("Το αρχείο ενημέρωσης περιέχει μη έγκυρη διαδρομή: " + entry.FullName);
+                        }
+                        if (name.Length == 0 || name.EndsWith("/", StringComparison.Ordinal))
+                        {
+                            Directory.CreateDirectory(path);
+                            continue;
+                        }
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        if (File.Exists(path))
+                        {
+                            File.Move(path, path + stamp);
+                            aside.Add(new KeyValuePair<string, string>(path, path + stamp));
+                        }
+                        written.Add(path);
+                        entry.ExtractToFile(path, false);
+                    }
+                }
+                catch
+                {
+                    foreach (string path in written)
+                    {
+                        TryDelete(path);
+                    }
+                    foreach (KeyValuePair<string, string> pair in aside)
+                    {
+                        File.Move(pair.Value, pair.Key);
+                    }
+                    throw;
+                }
+            }
+            foreach (KeyValuePair<string, string> pair in aside)
+            {
+                TryDelete(pair.Value);
+            }
+            Log.Info("Update installed from " + zip + " into " + folder + ".");
+
+            if (restart)
+            {
+                // Με τον ίδιο τρόπο που τρέχει τώρα: απευθείας το exe, ή μέσω του mono.
+                string exe = Path.Combine(folder, Path.GetFileName(AppPaths.ExePath));
+                string host = Process.GetCurrentProcess().MainModule.FileName;
+                bool direct = string.Equals(Path.GetFileName(host), Path.GetFileName(exe), StringComparison.OrdinalIgnoreCase);
+                Process.Start(new ProcessStartInfo(direct ? exe : host, direct ? "" : "\"" + exe + "\"")
+                {
+                    UseShellExecute = false,
+                    WorkingDirectory = folder
+                });
+            }
+        }
+
+        private static void TryDelete(string path)
+        {
+            try
+            {
+                File.Delete(path);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
+        }
     }
 }
