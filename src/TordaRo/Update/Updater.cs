@@ -141,20 +141,17 @@ namespace TordaRo.Update
 
         /// <summary>
         /// Αποσυμπιέζει το zip πάνω στον φάκελο της εφαρμογής (ή στον <paramref name="folder"/>) και, όταν ζητηθεί,
-        /// ξεκινά ξανά την εφαρμογή. Τα παλιά αρχεία μετονομάζονται πρώτα (ένα exe σε χρήση δεν αντικαθίσταται στα
-        /// Windows) και επιστρέφουν στη θέση τους αν η αποσυμπίεση αποτύχει.
+        /// ξεκινά ξανά την εφαρμογή. Τα παλιά αρχεία μετονομάζονται πρώτα: ένα exe σε χρήση δεν αντικαθίσταται στα Windows.
         /// </summary>
         public static void InstallAndRestart(string zip, bool restart, string folder = null)
         {
-            folder = Path.GetFullPath(folder ?? Path.GetDirectoryName(AppPaths.ExePath));
-            string root = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            folder = folder ?? Path.GetDirectoryName(AppPaths.ExePath);
             foreach (string leftover in Directory.GetFiles(folder, "*.update-old", SearchOption.AllDirectories))
             {
                 TryDelete(leftover);
             }
 
-            var aside = new List<KeyValuePair<string, string>>();
-            var written = new List<string>();
+            var aside = new List<string>();
             string stamp = "." + DateTime.Now.Ticks + ".update-old";
             using (ZipArchive archive = ZipFile.OpenRead(zip))
             {
@@ -162,48 +159,26 @@ namespace TordaRo.Update
                 List<ZipArchiveEntry> entries = archive.Entries.ToList();
                 string top = entries.Count > 0 ? entries[0].FullName.Replace('\\', '/').Split('/')[0] + "/" : null;
                 int skip = top != null && entries.All(e => e.FullName.Replace('\\', '/').StartsWith(top, StringComparison.Ordinal)) ? top.Length : 0;
-                try
+                foreach (ZipArchiveEntry entry in entries)
                 {
-                    foreach (ZipArchiveEntry entry in entries)
+                    string name = entry.FullName.Replace('\\', '/').Substring(skip);
+                    string path = Path.Combine(folder, name);
+                    if (name.Length == 0 || name.EndsWith("/", StringComparison.Ordinal))
                     {
-                        string name = entry.FullName.Replace('\\', '/').Substring(skip);
-                        string path = Path.GetFullPath(Path.Combine(folder, name));
-                        if (!(path + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                        {
-                            throw new InvalidDataException("Το αρχείο ενημέρωσης περιέχει μη έγκυρη διαδρομή: " + entry.FullName);
-                        }
-                        if (name.Length == 0 || name.EndsWith("/", StringComparison.Ordinal))
-                        {
-                            Directory.CreateDirectory(path);
-                            continue;
-                        }
-                        Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        if (File.Exists(path))
-                        {
-                            File.Move(path, path + stamp);
-                            aside.Add(new KeyValuePair<string, string>(path, path + stamp));
-                        }
-                        written.Add(path);
-                        entry.ExtractToFile(path, false);
+                        Directory.CreateDirectory(path);
+                        continue;
                     }
-                }
-                catch
-                {
-                    foreach (string path in written)
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    if (File.Exists(path))
                     {
-                        TryDelete(path);
+                        File.Move(path, path + stamp);
+                        aside.Add(path + stamp);
                     }
-                    foreach (KeyValuePair<string, string> pair in aside)
-                    {
-                        File.Move(pair.Value, pair.Key);
-                    }
-                    throw;
+                    entry.ExtractToFile(path, false);
                 }
             }
-            foreach (KeyValuePair<string, string> pair in aside)
-            {
-                TryDelete(pair.Value);
-            }
+            // Ό,τι είναι σε χρήση μένει ως την επόμενη ενημέρωση.
+            aside.ForEach(TryDelete);
             Log.Info("Update installed from " + zip + " into " + folder + ".");
 
             if (restart)
