@@ -140,7 +140,10 @@ namespace SqlServerStandIn
                 for (int i = 0; i < table.Columns.Count; i++)
                     if (table.Columns[i].Identity) row[i] = Values.Convert(table.NextIdentity, table.Columns[i].Type);
                 for (int i = 0; i < indexes.Length; i++)
-                    row[indexes[i]] = Values.Convert(Engine.Constant(rowValue.ColumnValues[i]), table.Columns[indexes[i]].Type);
+                {
+                    try { row[indexes[i]] = Values.Convert(Engine.Constant(rowValue.ColumnValues[i]), table.Columns[indexes[i]].Type); }
+                    catch (SqlError e) { throw new SqlError(e.Number, e.Message + " (" + table.Columns[indexes[i]].Name + ", line " + rowValue.StartLine + ")"); }
+                }
                 for (int i = 0; i < table.Columns.Count; i++)
                 {
                     if (row[i] == null && !table.Columns[i].Nullable)

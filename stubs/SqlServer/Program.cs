@@ -29,7 +29,17 @@ namespace SqlServerStandIn
                 Console.Error.WriteLine("Stand-in for SQL Server. Usage: mono SqlServerStandIn.exe --data DIR --port N [--instance NAME] --login user:password [--login …]");
                 return 2;
             }
-            using (var server = StandInServer.Start(data, port, instance, logins.ToArray()))
+            StandInServer started;
+            try
+            {
+                started = StandInServer.Start(data, port, instance, logins.ToArray());
+            }
+            catch (Exception ex) when (ex is System.IO.InvalidDataException || ex is System.Net.Sockets.SocketException || ex is ArgumentException)
+            {
+                Console.Error.WriteLine("SQL Server stand-in: " + ex.Message);
+                return 1;
+            }
+            using (var server = started)
             {
                 Console.WriteLine("SQL Server stand-in listening on 127.0.0.1," + server.Port
                     + (instance != null ? " (instance " + instance + ")" : "") + ", databases: " + string.Join(", ", server.Catalog.Databases.Keys));
