@@ -250,7 +250,7 @@ namespace SqlServerStandIn
                         var right = From(join.SecondTableReference, outer);
                         var cols = left.Cols.Concat(right.Cols).ToList();
                         var on = Predicate(join.SearchCondition, new Scope { Cols = cols, Outer = outer });
-                        return Join(left, right, on, join.QualifiedJoinType == QualifiedJoinType.LeftOuter, outer, EquiKey(join.SearchCondition, left.Cols, right.Cols));
+                        return Join(left, right, on, join.QualifiedJoinType == QualifiedJoinType.LeftOuter, EquiKey(join.SearchCondition, left.Cols, right.Cols));
                     }
                 case UnqualifiedJoin join when join.SecondTableReference is QueryDerivedTable applied:
                     {
@@ -307,7 +307,7 @@ namespace SqlServerStandIn
         private static object HashKey(object v) =>
             v is string s ? s.TrimEnd(' ').ToUpperInvariant() : v == null || v is Guid || v is DateTime ? v : (object)Convert.ToDecimal(v);
 
-        private static Source Join(Source left, Source right, Func<Ctx, bool?> on, bool leftOuter, Scope outer, (int Left, int Right)? key = null)
+        private static Source Join(Source left, Source right, Func<Ctx, bool?> on, bool leftOuter, (int Left, int Right)? key)
         {
             return new Source
             {
