@@ -132,6 +132,10 @@ namespace SqlServerStandIn
             catch (Exception ex) when (ex is System.IO.IOException || ex is SocketException || ex is ObjectDisposedException)
             {
             }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("SQL Server stand-in: connection dropped after " + ex);
+            }
             finally
             {
                 if (session != null) lock (sessions) sessions.Remove(session);
@@ -339,8 +343,7 @@ namespace SqlServerStandIn
                         var response = new byte[] { 0x05, (byte)body.Length, (byte)(body.Length >> 8) }.Concat(body).ToArray();
                         udp.Send(response, response.Length, from);
                     }
-                    catch (SocketException) { lock (Instances) if (socket != udp) return; }
-                    catch (ObjectDisposedException) { return; }
+                    catch (Exception) { lock (Instances) if (socket != udp) return; }
                 }
             }
         }
