@@ -287,37 +287,38 @@ namespace TordaRo.Fsa
 
         private async Task<bool> StartBrowserAsync()
         {
+            Exception failure = null;
             try
             {
-                if (WebView2Setup.RuntimeVersion() == null)
+                if (WebView2Setup.RuntimeVersion() != null)
                 {
-                    throw new WebView2RuntimeNotFoundException();
+                    CoreWebView2Environment environment = await WebView2Setup.CreateEnvironmentAsync();
+                    await web.EnsureCoreWebView2Async(environment);
+                    web.CoreWebView2.NavigationStarting += (s, e) =>
+                    {
+                        // Όσο τρέχει η καταχώριση η σελίδα μένει εκεί που είναι.
+                        if (scriptRunning) e.Cancel = true;
+                    };
+                    web.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
+                    web.CoreWebView2.WebMessageReceived += OnWebMessage;
+                    noRuntime.Visible = false;
+                    web.Visible = true;
+                    return true;
                 }
-                CoreWebView2Environment environment = await WebView2Setup.CreateEnvironmentAsync();
-                await web.EnsureCoreWebView2Async(environment);
-                web.CoreWebView2.NavigationStarting += (s, e) =>
-                {
-                    // Όσο τρέχει η καταχώριση η σελίδα μένει εκεί που είναι.
-                    if (scriptRunning) e.Cancel = true;
-                };
-                web.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
-                web.CoreWebView2.WebMessageReceived += OnWebMessage;
-                noRuntime.Visible = false;
-                web.Visible = true;
-                return true;
             }
             catch (Exception ex)
             {
-                browser = null;
-                bool missing = ex is WebView2RuntimeNotFoundException;
-                Log.Error(missing ? "No WebView2 runtime." : "The browser could not start.", ex);
-                web.Visible = !missing;
-                noRuntime.Visible = missing;
-                SetStage(FsaStage.NeedsLogin, missing
-                    ? "Λείπει ο browser για τη σελίδα του ΦΣΑ (WebView2 Runtime). Εγκαταστήστε τον από " + WebView2Setup.DownloadPage + " και ανοίξτε ξανά αυτό το βήμα."
-                    : "Ο browser για τη σελίδα του ΦΣΑ δεν ξεκίνησε: " + ex.Message);
-                return false;
+                failure = ex;
             }
+            browser = null;
+            bool missing = failure == null || failure is WebView2RuntimeNotFoundException;
+            Log.Error(missing ? "No WebView2 runtime." : "The browser could not start.", failure);
+            web.Visible = !missing;
+            noRuntime.Visible = missing;
+            SetStage(FsaStage.NeedsLogin, missing
+                ? "Λείπει ο browser για τη σελίδα του ΦΣΑ (WebView2 Runtime). Εγκαταστήστε τον από " + WebView2Setup.DownloadPage + " και ανοίξτε ξανά αυτό το βήμα."
+                : "Ο browser για τη σελίδα του ΦΣΑ δεν ξεκίνησε: " + failure.Message);
+            return false;
         }
 
         private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
