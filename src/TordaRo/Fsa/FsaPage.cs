@@ -42,7 +42,18 @@ namespace TordaRo.Fsa
             AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
         };
-        private readonly Label lblSummary = new Label { Dock = DockStyle.Bottom, AutoSize = true, Font = Ui.BaseFont, Padding = new Padding(2, 6, 2, 2) };
+        private readonly TextBox summary = new TextBox
+        {
+            Dock = DockStyle.Bottom,
+            Multiline = true,
+            ReadOnly = true,
+            WordWrap = true,
+            ScrollBars = ScrollBars.Vertical,
+            BorderStyle = BorderStyle.None,
+            BackColor = SystemColors.Control,
+            Font = Ui.BaseFont,
+            Height = Ui.S(190)
+        };
 
         private AppSettings settings;
         private FsaProfile profile;
@@ -87,6 +98,8 @@ namespace TordaRo.Fsa
             grid.Columns.Add("site", "ΦΣΑ (€)");
             grid.Columns.Add("state", "Κατάσταση");
             grid.Columns[0].FillWeight = 35;
+            grid.Columns[1].FillWeight = 120;
+            grid.Columns[4].FillWeight = 110;
             grid.Columns[2].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             grid.Columns[3].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             grid.Columns[4].DefaultCellStyle.WrapMode = DataGridViewTriState.True;
@@ -108,15 +121,17 @@ namespace TordaRo.Fsa
             split.Panel1.Controls.Add(noRuntime);
             var box = new GroupBox { Text = "ERP και ΦΣΑ ανά κωδικό", Dock = DockStyle.Fill, Padding = new Padding(6) };
             box.Controls.Add(grid);
-            box.Controls.Add(lblSummary);
+            box.Controls.Add(summary);
             split.Panel2.Controls.Add(box);
             Controls.Add(split);
-            Load += delegate
+            // Η σύγκριση κρατά το πλάτος της· μπαίνει στη θέση της μόλις η σελίδα πάρει το πλάτος της.
+            bool placed = false;
+            split.SizeChanged += delegate
             {
-                int distance = split.Width - Ui.S(420);
-                if (distance > split.Panel1MinSize) split.SplitterDistance = distance;
+                if (placed || split.Width < Ui.S(800)) return;
+                placed = true;
+                split.SplitterDistance = split.Width - Ui.S(500);
             };
-            box.Resize += delegate { lblSummary.MaximumSize = new Size(Math.Max(100, box.ClientSize.Width - Ui.S(16)), 0); };
         }
 
         /// <summary>Μια γραμμή της σύγκρισης: ένας κωδικός στο ERP, στο ΦΣΑ ή και στα δύο.</summary>
@@ -387,19 +402,22 @@ namespace TordaRo.Fsa
             else if (info.Kind == "list" || finalized)
             {
                 expectList = false;
-                if (info.Kind == "list")
+                bool list = info.Kind == "list";
+                bool samePeriod = info.HasPeriod && info.PeriodYear == month.Year && info.PeriodMonth == month.Month;
+                if (list)
                 {
-                    ShowComparison(info);
+                    // Με άλλον μήνα στη σελίδα η σύγκριση δεν έχει νόημα: μόνο οι γραμμές του ERP.
+                    ShowComparison(samePeriod ? info : null);
                 }
-                Log.Info("FSA list read: " + (info.Entries ?? new FsaEntry[0]).Length + " entries, " + PendingCount + " pending, " + differences.Count + " differences.");
-                if (finalized)
-                    SetStage(FsaStage.Finalized, "Το έντυπο του ΦΣΑ για τον μήνα " + month + " έχει οριστικοποιηθεί" +
-                        (string.IsNullOrEmpty(info.ErrorText) ? "" : " («" + info.ErrorText + "»)") + ". Δεν γίνονται πια αλλαγές από την εφαρμογή.");
-                else if (!info.HasPeriod)
+                Log.Info("FSA page read (" + info.Kind + "): " + (info.Entries ?? new FsaEntry[0]).Length + " entries, " + PendingCount + " pending, " + differences.Count + " differences.");
+                if (list && !info.HasPeriod)
                     SetStage(FsaStage.PeriodMismatch, "Η σελίδα του ΦΣΑ δεν δείχνει μήνα υποβολής. Ανοίξτε στη σελίδα το έντυπο του μήνα " + month + ".");
-                else if (info.PeriodYear != month.Year || info.PeriodMonth != month.Month)
+                else if (list && !samePeriod)
                     SetStage(FsaStage.PeriodMismatch, "Το ΦΣΑ δείχνει το έντυπο του μήνα " + new ReferenceMonth(info.PeriodYear, info.PeriodMonth) +
                         ", ενώ τα τιμολόγια είναι του " + month + ". Επιλέξτε στη σελίδα τον σωστό μήνα ή γυρίστε πίσω και αλλάξτε μήνα.");
+                else if (finalized)
+                    SetStage(FsaStage.Finalized, "Το έντυπο του ΦΣΑ για τον μήνα " + month + " έχει οριστικοποιηθεί" +
+                        (string.IsNullOrEmpty(info.ErrorText) ? "" : " («" + info.ErrorText + "»)") + ". Δεν γίνονται πια αλλαγές από την εφαρμογή.");
                 else if (PendingCount == 0)
                     SetStage(FsaStage.AllDone, "Όλες οι εγγραφές του ERP (" + DoneCount + ") υπάρχουν στο ΦΣΑ με τα ίδια ποσά.");
                 else
@@ -518,12 +536,12 @@ namespace TordaRo.Fsa
                     : r.Same ? SameBack : r.Pending && r.Failure == null ? Ui.Highlight : WrongBack;
             }
             decimal siteTotal = info?.SiteTotal ?? rows.Sum(r => r.Site ?? 0);
-            lblSummary.Text = "ERP: " + LineCount + " εγγραφές, σύνολο " + Ui.Money(ErpTotal) + " €" +
+            summary.Text = "ERP: " + LineCount + " εγγραφές, σύνολο " + Ui.Money(ErpTotal) + " €" +
                 (info == null ? "" :
                     "\nΦΣΑ: " + rows.Sum(r => r.SiteCount) + " εγγραφές, σύνολο " + Ui.Money(siteTotal) + " €" +
                     (info.SiteCodeSum == null ? "" : ", άθροισμα κωδικών " + info.SiteCodeSum) +
                     "\nΓια καταχώριση: " + PendingCount + (PendingCount == 0 ? "" : ", σύνολο " + Ui.Money(PendingTotal) + " €") +
-                    (differences.Count == 0 ? "\n✔ Το ΦΣΑ συμφωνεί με το ERP." : "\n\nΔιαφορές:\n• " + string.Join("\n• ", differences.Take(10))));
+                    (differences.Count == 0 ? "\n✔ Το ΦΣΑ συμφωνεί με το ERP." : "\n\nΔιαφορές:\n• " + string.Join("\n• ", differences))).Replace("\n", Environment.NewLine);
         }
 
         private void SetStage(FsaStage stage, string text)
