@@ -1,0 +1,6 @@
+-- A FARMAKON database as FarmakonProvider.ProbeDatabase sees it: its four tables and one document.
+CREATE TABLE MASTER_TM (TM_ID int NOT NULL, TM_DATE datetime NULL);
+CREATE TABLE MASTER_TMS (TMS_ID int NOT NULL);
+CREATE TABLE TAMEIA (TA_ID int NOT NULL, TA_DESCRIPTION nvarchar(100) NULL);
+CREATE TABLE POSKAT (KPO_ID int NOT NULL);
+INSERT INTO MASTER_TM (TM_ID, TM_DATE) VALUES (1, '2025-05-31');
