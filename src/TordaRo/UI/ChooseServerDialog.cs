@@ -35,20 +35,19 @@ namespace TordaRo.UI
                 ShowInTaskbar = false
             })
             {
-                var text = Ui.Label("Βρέθηκε βάση του " + erpName + " σε περισσότερους από έναν server. " +
+                var text = Ui.Label("Βρέθηκε βάση του " + erpName + " σε περισσότερους από έναν server.\n" +
                     "Διαλέξτε αυτόν στον οποίο δουλεύει το ERP του φαρμακείου.");
                 text.Dock = DockStyle.Top;
                 text.Padding = new Padding(6, 6, 6, 8);
-                text.MaximumSize = new Size(780, 0);
 
                 var list = new ListView
                 {
                     Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true,
                     GridLines = true, HideSelection = false, MultiSelect = false
                 };
-                list.Columns.Add("Server", 220);
-                list.Columns.Add("Σύνδεση", 170);
-                list.Columns.Add("Βάση δεδομένων", 360);
+                list.Columns.Add("Server", 270);
+                list.Columns.Add("Σύνδεση", 150);
+                list.Columns.Add("Βάση δεδομένων", 340);
                 foreach (var choice in choices)
                 {
                     list.Items.Add(new ListViewItem(new[]
