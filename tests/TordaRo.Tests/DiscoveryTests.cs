@@ -33,10 +33,10 @@ namespace TordaRo.Tests
             return new ErpConnectionSettings { Server = server, WindowsAuthentication = false, User = "tordaro", Password = password };
         }
 
-        /// <summary>The default instance on 127.0.0.1: its first data source (port 1433) has no server, the second is the stand-in's port.</summary>
+        /// <summary>An instance on 127.0.0.1 that no Browser knows by its name: its first data source fails, the second is the stand-in's port.</summary>
         private SqlInstance Loopback()
         {
-            return new SqlInstance { Address = IPAddress.Loopback, InstanceName = "MSSQLSERVER", TcpPort = port };
+            return new SqlInstance { Address = IPAddress.Loopback, InstanceName = "TORDARO_NONE", TcpPort = port };
         }
 
         [Fact]
