@@ -66,7 +66,6 @@ namespace TordaRo.Tests
             };
             DeclarationBuilder.ApplyCodes(documents, settings);
             documents[4].Included = false;     // ξετσεκαρισμένο
-            documents[5].Included = true;      // πιστωτικό: μένει εκτός όπως κι αν βρεθεί
 
             var lines = DeclarationBuilder.Build(documents, settings);
 

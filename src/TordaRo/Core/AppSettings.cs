@@ -68,16 +68,10 @@ namespace TordaRo.Core
         public void Save()
         {
             Directory.CreateDirectory(AppPaths.DataDir);
-            string temp = FilePath + ".tmp";
-            using (var stream = File.Create(temp))
+            using (var stream = File.Create(FilePath))
             {
                 Serializer().WriteObject(stream, this);
             }
-            if (File.Exists(FilePath))
-            {
-                File.Delete(FilePath);
-            }
-            File.Move(temp, FilePath);
         }
 
         /// <summary>Τα πεδία που λείπουν από το αρχείο (ο DataContractJsonSerializer δεν τρέχει initializers).</summary>

@@ -86,7 +86,7 @@ namespace TordaRo.Core
                     case '\r': sb.Append("\\r"); break;
                     case '\t': sb.Append("\\t"); break;
                     default:
-                        if (c < ' ' || c == '\u2028' || c == '\u2029' || c == '<')
+                        if (c < ' ')
                         {
                             sb.Append("\\u").Append(((int)c).ToString("x4"));
                         }

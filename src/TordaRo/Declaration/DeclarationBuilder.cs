@@ -56,7 +56,7 @@ namespace TordaRo.Declaration
         public static List<DeclarationLine> Build(List<ErpDocument> documents, AppSettings settings)
         {
             return documents
-                .Where(d => d.Included && d.Code != null && !d.IsCredit && !d.NotDeclared)
+                .Where(d => d.Included && d.Code != null)
                 .GroupBy(d => d.Code)
                 .OrderBy(g => FsaCodeCatalog.SortKey(g.Key))
                 .Select(g => new DeclarationLine

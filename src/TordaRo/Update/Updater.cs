@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -48,35 +47,16 @@ namespace TordaRo.Update
             using (HttpResponseMessage response = await client.GetAsync(new Uri(manifestUrl, UriKind.Absolute), token).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
-                string text = (await response.Content.ReadAsStringAsync().ConfigureAwait(false)).TrimStart('\uFEFF');
-                UpdateManifest manifest;
-                try
-                {
-                    manifest = Json.Parse<UpdateManifest>(text);
-                }
-                catch (SerializationException ex)
-                {
-                    throw new InvalidDataException("Το αρχείο ενημερώσεων δεν είναι έγκυρο JSON: " + ex.Message, ex);
-                }
-                Version version;
-                if (manifest == null || !System.Version.TryParse((manifest.Version ?? "").Trim().TrimStart('v', 'V'), out version) || string.IsNullOrWhiteSpace(manifest.Url))
-                {
-                    throw new InvalidDataException("Το αρχείο ενημερώσεων δεν έχει έγκυρη έκδοση (version) και διεύθυνση (url).");
-                }
-                bool newer = Full(version) > Full(System.Version.Parse(AppInfo.VersionText));
+                UpdateManifest manifest = Json.Parse<UpdateManifest>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+                bool newer = new Version(manifest.Version) > new Version(AppInfo.VersionText);
                 return new UpdateCheckResult
                 {
                     Manifest = manifest,
                     IsNewer = newer,
                     IsMandatory = newer && manifest.Mandatory,
-                    DownloadUri = new Uri(response.RequestMessage.RequestUri, manifest.Url.Trim())
+                    DownloadUri = new Uri(response.RequestMessage.RequestUri, manifest.Url)
                 };
             }
-        }
-
-        private static Version Full(Version v)
-        {
-            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         }
 
         /// <summary>Κατεβάζει το zip της ενημέρωσης σε προσωρινό φάκελο· επιστρέφει τη διαδρομή του.</summary>
@@ -155,15 +135,10 @@ namespace TordaRo.Update
             string stamp = "." + DateTime.Now.Ticks + ".update-old";
             using (ZipArchive archive = ZipFile.OpenRead(zip))
             {
-                // Ένας κοινός φάκελος για όλα τα αρχεία του zip (π.χ. "TordaRo/…") παραλείπεται.
-                List<ZipArchiveEntry> entries = archive.Entries.ToList();
-                string top = entries.Count > 0 ? entries[0].FullName.Replace('\\', '/').Split('/')[0] + "/" : null;
-                int skip = top != null && entries.All(e => e.FullName.Replace('\\', '/').StartsWith(top, StringComparison.Ordinal)) ? top.Length : 0;
-                foreach (ZipArchiveEntry entry in entries)
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string name = entry.FullName.Replace('\\', '/').Substring(skip);
-                    string path = Path.Combine(folder, name);
-                    if (name.Length == 0 || name.EndsWith("/", StringComparison.Ordinal))
+                    string path = Path.Combine(folder, entry.FullName);
+                    if (entry.Name.Length == 0)
                     {
                         Directory.CreateDirectory(path);
                         continue;
