@@ -171,7 +171,7 @@ namespace TordaRo.Fsa
                 row.SiteCount++;
                 row.EditId = entry.EditId;
             }
-            result.Sort((a, b) => Number(a.Code).CompareTo(Number(b.Code)));
+            result.Sort((a, b) => FsaCodeCatalog.SortKey(a.Code).CompareTo(FsaCodeCatalog.SortKey(b.Code)));
             foreach (Row r in result)
             {
                 string what = "Κωδ. " + r.Code + (string.IsNullOrEmpty(r.Name) ? "" : " (" + r.Name + ")") + ": ";
@@ -187,7 +187,7 @@ namespace TordaRo.Fsa
             if (differences.Count == 0)
             {
                 decimal erp = lines.Sum(l => Cents(l.Amount));
-                int codeSum = lines.Sum(l => Number(l.Code));
+                int codeSum = lines.Sum(l => FsaCodeCatalog.SortKey(l.Code));
                 if (info.SiteTotal != null && info.SiteTotal != erp)
                     differences.Add("Το σύνολο της σελίδας του ΦΣΑ (" + Money(info.SiteTotal) + ") διαφέρει από το σύνολο του ERP (" + Ui.Money(erp) + ").");
                 if (info.SiteCodeSum != null && info.SiteCodeSum != codeSum)
@@ -338,16 +338,16 @@ namespace TordaRo.Fsa
 
         private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+            {
+                return;
+            }
             if (scriptRunning)
             {
                 // Η σελίδα άλλαξε και πήρε μαζί της το script που καταχωρούσε.
                 FailedLines.Add("Η καταχώριση διακόπηκε: η σελίδα του ΦΣΑ άλλαξε.");
                 scriptRunning = false;
                 finishing = true;
-            }
-            if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
-            {
-                return;
             }
             int open = generation;
             if (!e.IsSuccess)
@@ -410,14 +410,14 @@ namespace TordaRo.Fsa
                     ShowComparison(samePeriod ? info : null);
                 }
                 Log.Info("FSA page read (" + info.Kind + "): " + (info.Entries ?? new FsaEntry[0]).Length + " entries, " + PendingCount + " pending, " + differences.Count + " differences.");
-                if (list && !info.HasPeriod)
+                if (finalized)
+                    SetStage(FsaStage.Finalized, "Το έντυπο του ΦΣΑ για τον μήνα " + month + " έχει οριστικοποιηθεί" +
+                        (string.IsNullOrEmpty(info.ErrorText) ? "" : " («" + info.ErrorText + "»)") + ". Δεν γίνονται πια αλλαγές από την εφαρμογή.");
+                else if (list && !info.HasPeriod)
                     SetStage(FsaStage.PeriodMismatch, "Η σελίδα του ΦΣΑ δεν δείχνει μήνα υποβολής. Ανοίξτε στη σελίδα το έντυπο του μήνα " + month + ".");
                 else if (list && !samePeriod)
                     SetStage(FsaStage.PeriodMismatch, "Το ΦΣΑ δείχνει το έντυπο του μήνα " + new ReferenceMonth(info.PeriodYear, info.PeriodMonth) +
                         ", ενώ τα τιμολόγια είναι του " + month + ". Επιλέξτε στη σελίδα τον σωστό μήνα ή γυρίστε πίσω και αλλάξτε μήνα.");
-                else if (finalized)
-                    SetStage(FsaStage.Finalized, "Το έντυπο του ΦΣΑ για τον μήνα " + month + " έχει οριστικοποιηθεί" +
-                        (string.IsNullOrEmpty(info.ErrorText) ? "" : " («" + info.ErrorText + "»)") + ". Δεν γίνονται πια αλλαγές από την εφαρμογή.");
                 else if (PendingCount == 0)
                     SetStage(FsaStage.AllDone, "Όλες οι εγγραφές του ERP (" + DoneCount + ") υπάρχουν στο ΦΣΑ με τα ίδια ποσά.");
                 else
@@ -568,11 +568,6 @@ namespace TordaRo.Fsa
         private static decimal Cents(decimal amount)
         {
             return Math.Round(amount, 2, MidpointRounding.AwayFromZero);
-        }
-
-        private static int Number(string code)
-        {
-            return int.TryParse(code, NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : 0;
         }
 
         private static string Money(decimal? amount)
