@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using PuppeteerSharp;
 
 namespace Microsoft.Web.WebView2.Core
@@ -18,7 +17,6 @@ namespace Microsoft.Web.WebView2.Core
     public class WebView2RuntimeNotFoundException : Exception
     {
         public WebView2RuntimeNotFoundException() : base("Couldn't find a compatible WebView2 Runtime installation to host WebViews.") { }
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
         public WebView2RuntimeNotFoundException(string message, Exception inner) : base(message, inner) { }
     }
 
@@ -26,22 +24,9 @@ namespace Microsoft.Web.WebView2.Core
     {
         public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null, string targetCompatibleBrowserVersion = null, bool allowSingleSignOnUsingOSPrimaryAccount = false)
         {
-            AdditionalBrowserArguments = additionalBrowserArguments;
             Language = language;
-            TargetCompatibleBrowserVersion = targetCompatibleBrowserVersion;
-            AllowSingleSignOnUsingOSPrimaryAccount = allowSingleSignOnUsingOSPrimaryAccount;
         }
-        public string AdditionalBrowserArguments { get; set; }
         public string Language { get; set; }
-        public string TargetCompatibleBrowserVersion { get; set; }
-        public bool AllowSingleSignOnUsingOSPrimaryAccount { get; set; }
-    }
-
-    public class CoreWebView2ControllerOptions
-    {
-        internal CoreWebView2ControllerOptions() { }
-        public string ProfileName { get; set; }
-        public bool IsInPrivateModeEnabled { get; set; }
     }
 
     public class CoreWebView2Environment
@@ -50,7 +35,7 @@ namespace Microsoft.Web.WebView2.Core
         private sealed class Host { public Task<IBrowser> Browser; public int Views; public Task Closed = Task.CompletedTask; }
         private static readonly Dictionary<string, Host> hosts = new Dictionary<string, Host>();
         private static readonly Dictionary<string, string> versions = new Dictionary<string, string>();
-        private readonly string browserPath;
+        private readonly string browserPath, userDataFolder;
         private readonly CoreWebView2EnvironmentOptions options;
 
         static CoreWebView2Environment()
@@ -70,13 +55,9 @@ namespace Microsoft.Web.WebView2.Core
         private CoreWebView2Environment(string browserPath, string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
             this.browserPath = browserPath;
-            UserDataFolder = userDataFolder;
+            this.userDataFolder = userDataFolder;
             this.options = options ?? new CoreWebView2EnvironmentOptions();
-            BrowserVersionString = VersionOf(browserPath);
         }
-
-        public string BrowserVersionString { get; }
-        public string UserDataFolder { get; }
 
         private static string BrowserPath(string browserExecutableFolder)
         {
@@ -155,17 +136,13 @@ namespace Microsoft.Web.WebView2.Core
         {
             // The folder's previous browser must be gone first, or the new one would hand over to it and quit.
             await previousClosed.ConfigureAwait(false);
-            string dir = Path.Combine(UserDataFolder, "EBWebView");
+            string dir = Path.Combine(userDataFolder, "EBWebView");
             Directory.CreateDirectory(dir);
             var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--no-first-run" };
             if (!string.IsNullOrEmpty(options.Language))
             {
                 args.Add("--lang=" + options.Language);
                 args.Add("--accept-lang=" + options.Language);
-            }
-            if (!string.IsNullOrEmpty(options.AdditionalBrowserArguments))
-            {
-                args.AddRange(options.AdditionalBrowserArguments.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             }
             return await Puppeteer.LaunchAsync(new LaunchOptions { ExecutablePath = browserPath, Headless = true, UserDataDir = dir, Args = args.ToArray() }).ConfigureAwait(false);
         }
@@ -175,9 +152,9 @@ namespace Microsoft.Web.WebView2.Core
             Host host;
             lock (hosts)
             {
-                if (!hosts.TryGetValue(UserDataFolder, out host))
+                if (!hosts.TryGetValue(userDataFolder, out host))
                 {
-                    hosts[UserDataFolder] = host = new Host();
+                    hosts[userDataFolder] = host = new Host();
                 }
                 if (host.Browser == null)
                 {
@@ -201,7 +178,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             lock (hosts)
             {
-                if (!hosts.TryGetValue(UserDataFolder, out Host host) || --host.Views > 0)
+                if (!hosts.TryGetValue(userDataFolder, out Host host) || --host.Views > 0)
                 {
                     return;
                 }
@@ -222,81 +199,35 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong id, bool user, bool redirected)
-        {
-            Uri = uri; NavigationId = id; IsUserInitiated = user; IsRedirected = redirected;
-        }
-        public string Uri { get; }
+        internal CoreWebView2NavigationStartingEventArgs() { }
         public bool Cancel { get; set; }
-        public bool IsUserInitiated { get; }
-        public bool IsRedirected { get; }
-        public ulong NavigationId { get; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool ok, CoreWebView2WebErrorStatus status, ulong id, int http)
+        internal CoreWebView2NavigationCompletedEventArgs(bool ok, CoreWebView2WebErrorStatus status, int http)
         {
-            IsSuccess = ok; WebErrorStatus = status; NavigationId = id; HttpStatusCode = http;
+            IsSuccess = ok; WebErrorStatus = status; HttpStatusCode = http;
         }
         public bool IsSuccess { get; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
-        public ulong NavigationId { get; }
         public int HttpStatusCode { get; }
-    }
-
-    public class CoreWebView2DOMContentLoadedEventArgs : EventArgs
-    {
-        internal CoreWebView2DOMContentLoadedEventArgs(ulong id) { NavigationId = id; }
-        public ulong NavigationId { get; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        internal CoreWebView2WebMessageReceivedEventArgs(string json, string source) { WebMessageAsJson = json; Source = source; }
-        public string Source { get; }
+        internal CoreWebView2WebMessageReceivedEventArgs(string json) { WebMessageAsJson = json; }
         public string WebMessageAsJson { get; }
-
-        public string TryGetWebMessageAsString()
-        {
-            using (JsonDocument d = JsonDocument.Parse(WebMessageAsJson))
-            {
-                if (d.RootElement.ValueKind != JsonValueKind.String)
-                {
-                    throw new ArgumentException("The parameter is incorrect. (The message posted is not a string.)");
-                }
-                return d.RootElement.GetString();
-            }
-        }
-    }
-
-    public class CoreWebView2InitializationCompletedEventArgs : EventArgs
-    {
-        public CoreWebView2InitializationCompletedEventArgs(Exception initializationException = null) { InitializationException = initializationException; }
-        public bool IsSuccess { get { return InitializationException == null; } }
-        public Exception InitializationException { get; }
-    }
-
-    public class CoreWebView2Settings
-    {
-        internal CoreWebView2Settings() { }
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool AreDefaultScriptDialogsEnabled { get; set; } = true;
-        public bool IsScriptEnabled { get; set; } = true;
-        public bool IsWebMessageEnabled { get; set; } = true;
     }
 
     public class CoreWebView2
     {
         // window.chrome.webview in the top document: an EventTarget with postMessage (to the host, through the
-        // exposed function) and the 'message' events that PostWebMessageAsJson/AsString dispatch.
+        // exposed function) and the 'message' events that PostWebMessageAsJson dispatches.
         private const string Bridge = @"(() => {
   if (window !== window.top || (window.chrome && window.chrome.webview)) return;
   const wv = new EventTarget();
-  wv.postMessage = m => { const j = JSON.stringify(m); if (j === undefined) throw new TypeError('The message cannot be serialized.'); window.__wv2post(j, location.href); };
+  wv.postMessage = m => { const j = JSON.stringify(m); if (j === undefined) throw new TypeError('The message cannot be serialized.'); window.__wv2post(j); };
   Object.defineProperty(wv, '__receive', { value: j => wv.dispatchEvent(new MessageEvent('message', { data: JSON.parse(j) })) });
   window.chrome = window.chrome || {};
   Object.defineProperty(window.chrome, 'webview', { value: wv, enumerable: true });
@@ -305,15 +236,14 @@ namespace Microsoft.Web.WebView2.Core
 
         private static readonly JsonSerializerOptions Relaxed = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-        private sealed class Nav { public ulong Id; public bool User, Committed, Done; public int Status; }
+        private sealed class Nav { public bool Committed, Done; public int Status; }
 
         private readonly IPage page;
         private readonly CoreWebView2Environment environment;
         private readonly SynchronizationContext ui;
         private readonly object gate = new object();
         private Nav current;
-        private ulong lastId;
-        private bool hostNavigation, closed;
+        private bool closed;
         private Task posts = Task.CompletedTask;
 
         private CoreWebView2(IPage page, CoreWebView2Environment environment, SynchronizationContext ui)
@@ -329,16 +259,14 @@ namespace Microsoft.Web.WebView2.Core
             var core = new CoreWebView2(page, environment, ui);
             try
             {
-                await page.ExposeFunctionAsync<string, string, object>("__wv2post", core.OnPosted).ConfigureAwait(false);
+                await page.ExposeFunctionAsync<string, object>("__wv2post", core.OnPosted).ConfigureAwait(false);
                 await page.EvaluateExpressionOnNewDocumentAsync(Bridge).ConfigureAwait(false);
                 await page.EvaluateExpressionAsync(Bridge).ConfigureAwait(false);
                 page.Request += core.OnRequest;
                 page.Response += core.OnResponse;
                 page.RequestFailed += core.OnRequestFailed;
                 page.FrameNavigated += core.OnFrameNavigated;
-                page.DOMContentLoaded += core.OnDomContentLoaded;
                 page.Load += core.OnLoad;
-                page.Dialog += core.OnDialog;
                 await page.SetRequestInterceptionAsync(true).ConfigureAwait(false);
             }
             catch
@@ -351,18 +279,11 @@ namespace Microsoft.Web.WebView2.Core
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
-        public event EventHandler<CoreWebView2DOMContentLoadedEventArgs> DOMContentLoaded;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-
-        public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
-
-        public CoreWebView2Environment Environment { get { return environment; } }
 
         public string Source { get { return string.IsNullOrEmpty(page.Url) ? "about:blank" : page.Url; } }
 
         internal IPage Page { get { return page; } }
-
-        internal bool DialogOpen { get; private set; }
 
         internal bool Navigating { get { Nav nav = current; return nav != null && !nav.Done; } }
 
@@ -372,32 +293,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 throw new ArgumentException("Value does not fall within the expected range.", nameof(uri));
             }
-            lock (gate)
-            {
-                hostNavigation = true;
-            }
-            if (parsed.Scheme == "about" || parsed.Scheme == "data")
-            {
-                // No request to intercept: start the navigation here.
-                Nav nav = Begin(false);
-                nav.Committed = true;
-                Raise(NavigationStarting, new CoreWebView2NavigationStartingEventArgs(uri, nav.Id, true, false));
-            }
             Forget(Cdp("Page.navigate", "url", parsed.AbsoluteUri));
-        }
-
-        public void Stop()
-        {
-            Forget(page.Client.SendAsync("Page.stopLoading"));
-        }
-
-        public void Reload()
-        {
-            lock (gate)
-            {
-                hostNavigation = true;
-            }
-            Forget(page.Client.SendAsync("Page.reload"));
         }
 
         public async Task<string> ExecuteScriptAsync(string javaScript)
@@ -469,11 +365,6 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
-        public void PostWebMessageAsString(string webMessageAsString)
-        {
-            PostWebMessageAsJson(JsonSerializer.Serialize(webMessageAsString));
-        }
-
         internal void Close()
         {
             lock (gate)
@@ -510,28 +401,9 @@ namespace Microsoft.Web.WebView2.Core
             return Post(() => handler?.Invoke(this, args));
         }
 
-        // alert/confirm/prompt: WebView2's default dialogs are message boxes that the user answers.
-        private void OnDialog(object sender, DialogEventArgs e)
+        private object OnPosted(string json)
         {
-            Dialog d = e.Dialog;
-            DialogOpen = true;
-            Post(() =>
-            {
-                bool ok = d.DialogType == DialogType.BeforeUnload;
-                if (!ok && Settings.AreDefaultScriptDialogsEnabled)
-                {
-                    string title = (System.Uri.TryCreate(Source, UriKind.Absolute, out Uri u) ? u.Authority : Source) + " says";
-                    var buttons = d.DialogType == DialogType.Alert ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel;
-                    ok = MessageBox.Show(d.Message, title, buttons) == DialogResult.OK;
-                }
-                DialogOpen = false;
-                Forget(ok ? d.Accept(d.DefaultValue) : d.Dismiss());
-            });
-        }
-
-        private object OnPosted(string json, string source)
-        {
-            Raise(WebMessageReceived, new CoreWebView2WebMessageReceivedEventArgs(json, source));
+            Raise(WebMessageReceived, new CoreWebView2WebMessageReceivedEventArgs(json));
             return null;
         }
 
@@ -550,8 +422,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     return old;
                 }
-                nav = current = new Nav { Id = ++lastId, User = hostNavigation };
-                hostNavigation = false;
+                nav = current = new Nav();
             }
             if (old != null)
             {
@@ -574,7 +445,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 ok = false;
             }
-            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(ok, status, nav.Id, nav.Status));
+            Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs(ok, status, nav.Status));
         }
 
         private async void OnRequest(object sender, RequestEventArgs e)
@@ -589,7 +460,7 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 bool redirect = request.RedirectChain.Length > 0;
                 Nav nav = Begin(redirect);
-                var args = new CoreWebView2NavigationStartingEventArgs(request.Url, nav.Id, nav.User, redirect);
+                var args = new CoreWebView2NavigationStartingEventArgs();
                 await Raise(NavigationStarting, args).ConfigureAwait(false);
                 if (args.Cancel)
                 {
@@ -631,15 +502,6 @@ namespace Microsoft.Web.WebView2.Core
             lock (gate)
             {
                 if (e.Frame.Id == page.MainFrame.Id && current != null) current.Committed = true;
-            }
-        }
-
-        private void OnDomContentLoaded(object sender, EventArgs e)
-        {
-            Nav nav = current;
-            if (nav != null && nav.Committed)
-            {
-                Raise(DOMContentLoaded, new CoreWebView2DOMContentLoadedEventArgs(nav.Id));
             }
         }
 
