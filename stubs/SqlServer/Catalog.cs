@@ -13,8 +13,6 @@ namespace SqlServerStandIn
         public string Name;
         public SqlType Type;
         public bool Nullable = true;
-        public bool Identity;
-        public object Default;
     }
 
     internal sealed class Table
@@ -23,7 +21,6 @@ namespace SqlServerStandIn
         public int ObjectId;
         public readonly List<Column> Columns = new List<Column>();
         public readonly List<object[]> Rows = new List<object[]>();
-        public long NextIdentity = 1;
 
         public int IndexOf(string column) =>
             Columns.FindIndex(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase));
@@ -78,8 +75,6 @@ namespace SqlServerStandIn
                     case InsertStatement insert:
                         Insert(db, insert);
                         break;
-                    case SetIdentityInsertStatement _:
-                        break;
                     default:
                         throw new SqlError(50000, "line " + statement.StartLine + ": the stand-in loads only CREATE TABLE and INSERT … VALUES, not: " + Engine.Text(statement));
                 }
@@ -100,17 +95,12 @@ namespace SqlServerStandIn
                 {
                     Name = definition.ColumnIdentifier.Value,
                     Type = Engine.TypeOf(definition.DataType, false),
-                    Identity = definition.IdentityOptions != null,
                 };
-                if (definition.IdentityOptions?.IdentitySeed != null)
-                    table.NextIdentity = Convert.ToInt64(Engine.Constant(definition.IdentityOptions.IdentitySeed));
                 foreach (var constraint in definition.Constraints)
                 {
                     if (constraint is NullableConstraintDefinition nullable) column.Nullable = nullable.Nullable;
                     if (constraint is UniqueConstraintDefinition unique && unique.IsPrimaryKey) column.Nullable = false;
                 }
-                if (definition.DefaultConstraint != null)
-                    column.Default = Values.Convert(Engine.Constant(definition.DefaultConstraint.Expression), column.Type);
                 table.Columns.Add(column);
             }
             db.Tables[table.Name] = table;
@@ -123,7 +113,7 @@ namespace SqlServerStandIn
             if (target == null || !db.Tables.TryGetValue(target.BaseIdentifier.Value, out var table))
                 throw new SqlError(208, "Invalid object name '" + Engine.Text(spec.Target) + "'.");
             var indexes = spec.Columns.Count == 0
-                ? Enumerable.Range(0, table.Columns.Count).Where(i => !table.Columns[i].Identity).ToArray()
+                ? Enumerable.Range(0, table.Columns.Count).ToArray()
                 : spec.Columns.Select(c =>
                 {
                     int i = table.IndexOf(c.MultiPartIdentifier.Identifiers.Last().Value);
@@ -136,20 +126,15 @@ namespace SqlServerStandIn
             {
                 if (rowValue.ColumnValues.Count != indexes.Length)
                     throw new SqlError(110, "There are fewer columns in the INSERT statement than values specified in the VALUES clause (line " + rowValue.StartLine + ").");
-                var row = table.Columns.Select(c => c.Default).ToArray();
-                for (int i = 0; i < table.Columns.Count; i++)
-                    if (table.Columns[i].Identity) row[i] = Values.Convert(table.NextIdentity, table.Columns[i].Type);
+                var row = new object[table.Columns.Count];
                 for (int i = 0; i < indexes.Length; i++)
                 {
                     try { row[indexes[i]] = Values.Convert(Engine.Constant(rowValue.ColumnValues[i]), table.Columns[indexes[i]].Type); }
                     catch (SqlError e) { throw new SqlError(e.Number, e.Message + " (" + table.Columns[indexes[i]].Name + ", line " + rowValue.StartLine + ")"); }
                 }
                 for (int i = 0; i < table.Columns.Count; i++)
-                {
                     if (row[i] == null && !table.Columns[i].Nullable)
                         throw new SqlError(515, "Cannot insert the value NULL into column '" + table.Columns[i].Name + "', table '" + db.Name + ".dbo." + table.Name + "' (line " + rowValue.StartLine + ").");
-                    if (table.Columns[i].Identity) table.NextIdentity = Math.Max(table.NextIdentity, Convert.ToInt64(row[i]) + 1);
-                }
                 table.Rows.Add(row);
             }
         }
