@@ -18,7 +18,7 @@ namespace SqlServerStandIn
         public SqlType Type;
         public Func<Ctx, object> Eval;
         public string Name = "";
-        public bool IsNull, Constant;
+        public bool IsNull;
     }
 
     /// <summary>The row being computed, the rows of the enclosing queries, and aggregate results.</summary>
@@ -250,7 +250,7 @@ namespace SqlServerStandIn
                         var right = From(join.SecondTableReference, outer);
                         var cols = left.Cols.Concat(right.Cols).ToList();
                         var on = Predicate(join.SearchCondition, new Scope { Cols = cols, Outer = outer });
-                        return Join(left, right, on, join.QualifiedJoinType == QualifiedJoinType.LeftOuter, EquiKey(join.SearchCondition, left.Cols, right.Cols));
+                        return Join(left, right, on, join.QualifiedJoinType == QualifiedJoinType.LeftOuter);
                     }
                 case UnqualifiedJoin join when join.SecondTableReference is QueryDerivedTable applied:
                     {
@@ -283,31 +283,7 @@ namespace SqlServerStandIn
             return new Source { Cols = cols, Rows = ctx => query.Run(ctx) };
         }
 
-        /// <summary>A left and a right column that the ON condition requires equal (of one kind of type), for a hash lookup.</summary>
-        private static (int Left, int Right)? EquiKey(BooleanExpression on, List<Col> left, List<Col> right)
-        {
-            if (on is BooleanParenthesisExpression p) return EquiKey(p.Expression, left, right);
-            if (on is BooleanBinaryExpression b && b.BinaryExpressionType == BooleanBinaryExpressionType.And)
-                return EquiKey(b.FirstExpression, left, right) ?? EquiKey(b.SecondExpression, left, right);
-            if (!(on is BooleanComparisonExpression c) || c.ComparisonType != BooleanComparisonType.Equals
-                || !(c.FirstExpression is ColumnReferenceExpression x) || !(c.SecondExpression is ColumnReferenceExpression y)) return null;
-            int Find(List<Col> cols, ColumnReferenceExpression column)
-            {
-                var ids = column.MultiPartIdentifier.Identifiers;
-                var hits = cols.Select((col, i) => (col, i)).Where(h => Same(h.col.Name, ids.Last().Value) && (ids.Count == 1 || Same(h.col.Alias, ids[ids.Count - 2].Value))).ToList();
-                return hits.Count == 1 ? hits[0].i : -1;
-            }
-            int lx = Find(left, x), ry = Find(right, y), ly = Find(left, y), rx = Find(right, x);
-            var pair = lx >= 0 && ry >= 0 && rx < 0 && ly < 0 ? (lx, ry) : ly >= 0 && rx >= 0 && lx < 0 && ry < 0 ? (ly, rx) : ((int, int)?)null;
-            if (pair == null) return null;
-            SqlType a = left[pair.Value.Item1].Type, z = right[pair.Value.Item2].Type;
-            return a.IsNumeric == z.IsNumeric && a.IsString == z.IsString && a.IsDate == z.IsDate && a.Kind == K.UniqueIdentifier == (z.Kind == K.UniqueIdentifier) && !a.IsBinary && !z.IsBinary ? pair : null;
-        }
-
-        private static object HashKey(object v) =>
-            v is string s ? s.TrimEnd(' ').ToUpperInvariant() : v == null || v is Guid || v is DateTime ? v : (object)Convert.ToDecimal(v);
-
-        private static Source Join(Source left, Source right, Func<Ctx, bool?> on, bool leftOuter, (int Left, int Right)? key)
+        private static Source Join(Source left, Source right, Func<Ctx, bool?> on, bool leftOuter)
         {
             return new Source
             {
@@ -315,17 +291,16 @@ namespace SqlServerStandIn
                 Rows = ctx =>
                 {
                     var rights = right.Rows(ctx).ToList();
-                    var hash = key == null ? null : rights.Where(r => r[key.Value.Right] != null).ToLookup(r => HashKey(r[key.Value.Right]));
                     int n = left.Cols.Count;
                     var buffer = new Ctx { Row = new object[n + right.Cols.Count], Outer = ctx };
                     return left.Rows(ctx).SelectMany(l =>
                     {
                         var matched = new List<object[]>();
                         Array.Copy(l, buffer.Row, n);
-                        foreach (var r in hash == null ? rights : l[key.Value.Left] == null ? Enumerable.Empty<object[]>() : hash[HashKey(l[key.Value.Left])])
+                        foreach (var r in rights)
                         {
                             Array.Copy(r, 0, buffer.Row, n, r.Length);
-                            if (on == null || on(buffer) == true) matched.Add((object[])buffer.Row.Clone());
+                            if (on(buffer) == true) matched.Add((object[])buffer.Row.Clone());
                         }
                         if (matched.Count == 0 && leftOuter) matched.Add(l.Concat(new object[right.Cols.Count]).ToArray());
                         return matched;
@@ -432,19 +407,6 @@ namespace SqlServerStandIn
                         {
                             var items = inPredicate.Values.Select(v => Scalar(v, scope)).ToList();
                             list = c => items.Select(i => i.Eval(c));
-                            if (items.All(i => i.Constant && i.Type.Precedence <= x.Type.Precedence) && !x.Type.IsBinary)
-                            {
-                                // Constants (literals, parameters) converted once to the column's type, then looked up.
-                                var values = items.Select(i => Values.Convert(i.Eval(null), x.Type, true)).ToList();
-                                var set = new HashSet<object>(values.Where(v => v != null).Select(HashKey));
-                                bool hasNull = values.Contains(null), negate = inPredicate.NotDefined;
-                                return c =>
-                                {
-                                    var v = x.Eval(c);
-                                    bool? found = v == null ? null : set.Contains(HashKey(v)) ? true : hasNull ? (bool?)null : false;
-                                    return negate ? !found : found;
-                                };
-                            }
                         }
                         bool not = inPredicate.NotDefined;
                         return c =>
@@ -478,38 +440,31 @@ namespace SqlServerStandIn
             }
         }
 
-        private static readonly Dictionary<string, Regex> LikeCache = new Dictionary<string, Regex>();
-
         private static Regex LikeRegex(string pattern)
         {
-            lock (LikeCache)
+            var sb = new StringBuilder("^");
+            for (int i = 0; i < pattern.Length; i++)
             {
-                if (LikeCache.TryGetValue(pattern, out var cached)) return cached;
-                var sb = new StringBuilder("^");
-                for (int i = 0; i < pattern.Length; i++)
+                char ch = pattern[i];
+                if (ch == '%') sb.Append(".*");
+                else if (ch == '_') sb.Append('.');
+                else if (ch == '[' && pattern.IndexOf(']', i + 1) > i + 1)
                 {
-                    char ch = pattern[i];
-                    if (ch == '%') sb.Append(".*");
-                    else if (ch == '_') sb.Append('.');
-                    else if (ch == '[' && pattern.IndexOf(']', i + 1) > i + 1)
-                    {
-                        int end = pattern.IndexOf(']', i + 1);
-                        var set = pattern.Substring(i + 1, end - i - 1);
-                        sb.Append('[').Append(set.StartsWith("^") ? "^" + Regex.Escape(set.Substring(1)) : Regex.Escape(set)).Append(']');
-                        i = end;
-                    }
-                    else sb.Append(Regex.Escape(ch.ToString()));
+                    int end = pattern.IndexOf(']', i + 1);
+                    var set = pattern.Substring(i + 1, end - i - 1);
+                    sb.Append('[').Append(set.StartsWith("^") ? "^" + Regex.Escape(set.Substring(1)) : Regex.Escape(set)).Append(']');
+                    i = end;
                 }
-                var regex = new Regex(sb.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
-                return LikeCache[pattern] = regex;
+                else sb.Append(Regex.Escape(ch.ToString()));
             }
+            return new Regex(sb.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
         }
 
         // ---------------------------------------------------------------- scalar expressions
 
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-        private static Ex Const(object value, SqlType type) => new Ex { Type = type, Eval = c => value, IsNull = value == null, Constant = true };
+        private static Ex Const(object value, SqlType type) => new Ex { Type = type, Eval = c => value, IsNull = value == null };
 
         /// <summary>A constant expression of a data script (literals, N'…', 0x…, -n, CONVERT/CAST of those).</summary>
         public static object Constant(ScalarExpression expression) =>

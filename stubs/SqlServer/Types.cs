@@ -128,8 +128,6 @@ namespace SqlServerStandIn
                 for (int i = 0; i < Math.Min(ba.Length, bb.Length); i++) if (ba[i] != bb[i]) return ba[i].CompareTo(bb[i]);
                 return ba.Length.CompareTo(bb.Length);
             }
-            if (a is Guid ga && b is Guid gb) return ga.Equals(gb) ? 0 : CompareGuid(ga, gb);
-            if (a.GetType() == b.GetType() && !(a is byte[])) return ((IComparable)a).CompareTo(b);
             var t = Higher(TypeOf(a), TypeOf(b));
             object x = Convert(a, t, true), y = Convert(b, t, true);
             if (x is Guid gx) return CompareGuid(gx, (Guid)y);
