@@ -30,7 +30,6 @@ namespace TordaRo.Tests
                 AppSettings settings = AppSettings.Load();
                 settings.FsaEmail = "pharmacy@example.gr";
                 settings.FsaPassword = "wrong";
-                settings.FsaAutoLogin = true;
                 settings.FsaAcceptTerms = true;
                 var lines = new List<DeclarationLine>
                 {

@@ -19,7 +19,7 @@ namespace TordaRo.Core
         [DataMember] public bool AlwaysRunAsAdmin { get; set; }
         [DataMember] public string FsaEmail { get; set; }
         [DataMember] public string FsaPasswordProtected { get; set; }
-        [DataMember] public bool FsaAutoLogin { get; set; }
+        [DataMember] public bool FsaAutoLogin { get; set; } = true;
         [DataMember] public bool FsaAcceptTerms { get; set; }
         /// <summary>Κωδικός ΦΣΑ που επέλεξε ο χρήστης, ανά ErpDocument.MappingKey ("" = δεν δηλώνεται).</summary>
         [DataMember] public Dictionary<string, string> CodeOverrides { get; set; } = new Dictionary<string, string>();
