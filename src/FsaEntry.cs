@@ -340,7 +340,7 @@ namespace TordaRo.Erp
                 yield return new ReferenceMonth(int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), MonthNumber(m.Groups[1].Value));
             }
             // «ΜΗΝΑΣ: 202508» / «ΜΗΝΑΣ : 202404».
-            foreach (Match m in Regex.Matches(upperText, "(?:ΜΗΝΑ|ΜΗΝΟΣ|ΜΕΧΡΙ)\\s*:?\\s*(20\\d\\d)(0[1-9]|1[0-2])(?!\\d)"))
+            foreach (Match m in Regex.Matches(upperText, "(?:ΜΗΝΑΣ?|ΜΗΝΟΣ|ΜΕΧΡΙ)\\s*:?\\s*(20\\d\\d)(0[1-9]|1[0-2])(?!\\d)"))
             {
                 yield return new ReferenceMonth(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture));
             }

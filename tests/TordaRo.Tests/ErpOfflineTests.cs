@@ -106,9 +106,11 @@ namespace TordaRo.Tests
                 ["customers_idika"] = "[{'KPP_KOD_ETA':'001','PEL_PRO_CODE':'TSMEDE','EPONYM':'Τ.Σ.Μ.Ε.Δ.Ε.','AFM':'090000000','IDIKA_ASF_TAM_CODE':'41'}]",
                 ["eopyy_types"] = "[]",
                 ["headers"] = "[{'RN_DP_PAR_HEAD':1,'HME_PAR':'2026-06-03','KPP_TYP_PAR':'TAN','PAR_NBR':'Α 301','KPP_KOD_ETA':'001','PEL_PRO_CODE':'P100','SYN_AXIA':64.00,'FL_STATUS':'1'},"
-                    + "{'RN_DP_PAR_HEAD':2,'HME_PAR':'2026-06-04','KPP_TYP_PAR':'TPY','PAR_NBR':'Α 302','KPP_KOD_ETA':'001','PEL_PRO_CODE':'TSMEDE','SYN_AXIA':210.00,'FL_STATUS':'1'}]",
+                    + "{'RN_DP_PAR_HEAD':2,'HME_PAR':'2026-06-04','KPP_TYP_PAR':'TPY','PAR_NBR':'Α 302','KPP_KOD_ETA':'001','PEL_PRO_CODE':'TSMEDE','SYN_AXIA':210.00,'FL_STATUS':'1'},"
+                    + "{'RN_DP_PAR_HEAD':3,'HME_PAR':'2026-06-05','KPP_TYP_PAR':'TPY','PAR_NBR':'Α 303','KPP_KOD_ETA':'001','PEL_PRO_CODE':'TSMEDE','SYN_AXIA':90.00,'FL_STATUS':'1'}]",
                 ["lines"] = "[{'RN_DP_PAR_HEAD':1,'RN_DP_PAR_LINES':1,'EID_PERIGR':'ΕΙΔΗ ΜΑΙΟΣ 2026','AXIA':60.38,'AXI_FPA':3.62},"
-                    + "{'RN_DP_PAR_HEAD':2,'RN_DP_PAR_LINES':1,'EID_PERIGR':'ΣΥΝΤΑΓΕΣ ΜΑΙΟΥ 2026','AXIA':198.11,'AXI_FPA':11.89}]",
+                    + "{'RN_DP_PAR_HEAD':2,'RN_DP_PAR_LINES':1,'EID_PERIGR':'ΣΥΝΤΑΓΕΣ ΜΑΙΟΥ 2026','AXIA':198.11,'AXI_FPA':11.89},"
+                    + "{'RN_DP_PAR_HEAD':3,'RN_DP_PAR_LINES':1,'EID_PERIGR':'ΣΥΝΤΑΓΕΣ ΜΗΝΑΣ: 202605','AXIA':84.91,'AXI_FPA':5.09}]",
                 ["edapy"] = "[{'ASF_TAM':'P100','HME_EKTEL':'2026-05-12','EDAPY_CODE':'1','DESCR':'ΤΑΙΝΙΕΣ ΜΕΤΡΗΣΗΣ ΣΑΚΧΑΡΟΥ'},"
                     + "{'ASF_TAM':'P100','HME_EKTEL':'2026-05-20','EDAPY_CODE':'2','DESCR':'ΣΚΑΡΦΙΣΤΗΡΕΣ'},"
                     + "{'ASF_TAM':'P100','HME_EKTEL':'2026-04-20','EDAPY_CODE':'3','DESCR':'ΓΑΛΑ ΣΕ ΣΚΟΝΗ'}]",
@@ -119,12 +121,14 @@ namespace TordaRo.Tests
                 {
                     ErpMonthResult result = DioscouridesProvider.Replay(folder, new ReferenceMonth(2026, 5));
 
-                    Assert.Equal(new[] { "Α 301", "Α 302" }, result.Documents.Select(d => d.Number));
+                    Assert.Equal(new[] { "Α 301", "Α 302", "Α 303" }, result.Documents.Select(d => d.Number));
                     ErpDocument supplies = result.Documents[0], idika = result.Documents[1];
                     Assert.Equal(("71", 64m, 60.38m, true), (supplies.SuggestedCode, supplies.Total, supplies.Net, supplies.IncludeByDefault));
                     Assert.Equal(new[] { "Κατηγορία από τις συνταγές eΔΑΠΥ του μήνα για τον πελάτη P100: ΤΑΙΝΙΕΣ ΜΕΤΡΗΣΗΣ ΣΑΚΧΑΡΟΥ, ΣΚΑΡΦΙΣΤΗΡΕΣ." }, supplies.Notes);
                     Assert.Equal(("27", CodeSource.BuiltInRule), (idika.SuggestedCode, idika.SuggestedCodeSource));
                     Assert.Equal(new DateTime(2026, 5, 31), idika.PeriodTo);
+                    // «ΜΗΝΑΣ: 202605» in the text is the month, with no note.
+                    Assert.Empty(result.Documents[2].Notes);
                 }
             }
             finally
