@@ -31,6 +31,7 @@ namespace TordaRo.Tests
                 settings.FsaEmail = "pharmacy@example.gr";
                 settings.FsaPassword = "wrong";
                 settings.FsaAcceptTerms = true;
+                Environment.SetEnvironmentVariable("TORDARO_CHROMIUM", Path.Combine(AppPaths.DataDir, "chromium"));
                 var lines = new List<DeclarationLine>
                 {
                     Line("90", 50m),        // already there with this amount
@@ -41,7 +42,7 @@ namespace TordaRo.Tests
 
                 var stages = new List<FsaStage>();
                 var progress = new List<string>();
-                string loginText = null, readyText = null;
+                string missingText = null, loginText = null, readyText = null;
                 int attemptsAfterWrongLogin = -1, pendingAtReady = -1;
                 decimal pendingTotalAtReady = 0;
                 FsaPage page = null;
@@ -54,7 +55,14 @@ namespace TordaRo.Tests
                     page.StageChanged += delegate
                     {
                         stages.Add(page.Stage);
-                        if (page.Stage == FsaStage.NeedsLogin && loginText == null)
+                        if (page.Stage == FsaStage.NeedsLogin && missingText == null)
+                        {
+                            // No browser at first; it is there when the step is opened again.
+                            missingText = page.StageText;
+                            Environment.SetEnvironmentVariable("TORDARO_CHROMIUM", null);
+                            After(form, 10, () => page.Open(settings, profile, month, lines));
+                        }
+                        else if (page.Stage == FsaStage.NeedsLogin && loginText == null)
                         {
                             loginText = page.StageText;
                             After(form, 1500, () =>
@@ -77,6 +85,7 @@ namespace TordaRo.Tests
                     form.Shown += delegate { page.Open(settings, profile, month, lines); };
                 });
 
+                Assert.Contains("Λείπει ο browser", missingText);
                 Assert.Contains("Λάθος email ή κωδικός", loginText);
                 Assert.Equal(1, attemptsAfterWrongLogin);
                 Assert.Equal(2, site.LoginAttempts);

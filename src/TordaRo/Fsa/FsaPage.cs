@@ -297,7 +297,12 @@ namespace TordaRo.Fsa
 
         private Task<bool> EnsureBrowserAsync()
         {
-            return browser ?? (browser = StartBrowserAsync());
+            // Ένας browser που δεν ξεκίνησε δοκιμάζεται ξανά στο επόμενο άνοιγμα.
+            if (browser == null || browser.IsCompleted && !browser.Result)
+            {
+                browser = StartBrowserAsync();
+            }
+            return browser;
         }
 
         private async Task<bool> StartBrowserAsync()
