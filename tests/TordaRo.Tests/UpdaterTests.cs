@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -83,6 +84,17 @@ namespace TordaRo.Tests
                 File.Delete(zip);
                 Assert.Equal("new exe", File.ReadAllText(Path.Combine(folder, "TordaRo.exe")));
                 Assert.Equal("{}", File.ReadAllText(Path.Combine(folder, "fsa", "profile.json")));
+                Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "keep.txt")));
+                Assert.Equal(4, Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories).Length);
+
+                // A later entry that cannot be unpacked (its data starts with an invalid deflate block): the old files stay.
+                byte[] broken = Zip(new Dictionary<string, string> { ["TordaRo.exe"] = "newer exe", ["keep.txt"] = "theirs" });
+                int second = Enumerable.Range(4, broken.Length - 8).First(i => BitConverter.ToInt32(broken, i) == 0x04034b50);
+                broken[second + 30 + BitConverter.ToInt16(broken, second + 26) + BitConverter.ToInt16(broken, second + 28)] = 0x07;
+                File.WriteAllBytes(zip, broken);
+                Assert.ThrowsAny<Exception>(() => Updater.InstallAndRestart(zip, false, folder));
+                File.Delete(zip);
+                Assert.Equal("new exe", File.ReadAllText(Path.Combine(folder, "TordaRo.exe")));
                 Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "keep.txt")));
                 Assert.Equal(4, Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories).Length);
             }

@@ -133,24 +133,43 @@ namespace TordaRo.Update
 
             var aside = new List<string>();
             string stamp = "." + DateTime.Now.Ticks + ".update-old";
-            using (ZipArchive archive = ZipFile.OpenRead(zip))
+            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            try
             {
-                foreach (ZipArchiveEntry entry in archive.Entries)
+                using (ZipArchive archive = ZipFile.OpenRead(zip))
                 {
-                    string path = Path.Combine(folder, entry.FullName);
-                    if (entry.Name.Length == 0)
+                    foreach (ZipArchiveEntry entry in archive.Entries)
                     {
-                        Directory.CreateDirectory(path);
-                        continue;
+                        string path = Path.GetFullPath(Path.Combine(folder, entry.FullName));
+                        if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new InvalidDataException("Το αρχείο «" + entry.FullName + "» της ενημέρωσης βγαίνει έξω από τον φάκελο της εφαρμογής.");
+                        }
+                        if (entry.Name.Length == 0)
+                        {
+                            Directory.CreateDirectory(path);
+                            continue;
+                        }
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        if (File.Exists(path))
+                        {
+                            File.Move(path, path + stamp);
+                            aside.Add(path + stamp);
+                        }
+                        entry.ExtractToFile(path, false);
                     }
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    if (File.Exists(path))
-                    {
-                        File.Move(path, path + stamp);
-                        aside.Add(path + stamp);
-                    }
-                    entry.ExtractToFile(path, false);
                 }
+            }
+            catch
+            {
+                // Τα παλιά αρχεία επιστρέφουν στη θέση τους.
+                foreach (string old in aside)
+                {
+                    string path = old.Substring(0, old.Length - stamp.Length);
+                    TryDelete(path);
+                    File.Move(old, path);
+                }
+                throw;
             }
             // Ό,τι είναι σε χρήση μένει ως την επόμενη ενημέρωση.
             aside.ForEach(TryDelete);
