@@ -209,6 +209,8 @@ namespace TordaRo.UI
             // Every provider is listed; only the implemented ones are accepted on "Next".
             foreach (var provider in ErpRegistry.All)
                 cboErp.Items.Add(new ErpItem(provider));
+            // Another ERP: its server is searched anew on the server page.
+            cboErp.SelectedIndexChanged += delegate { serverConfirmed = false; searchedOnce = false; };
 
             return Page("Ποιο πρόγραμμα φαρμακείου χρησιμοποιείτε;",
                 "Είναι το πρόγραμμα με το οποίο εκτελείτε συνταγές και εκδίδετε τα τιμολόγια των ταμείων. Υποστηρίζονται τα FARMAKON, Selvitor TWO, ΔΙΟΣΚΟΥΡΙΔΗΣ και PYLON· τα υπόλοιπα έρχονται σύντομα.",

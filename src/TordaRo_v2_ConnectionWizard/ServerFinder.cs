@@ -39,6 +39,7 @@ namespace TordaRo.UI
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
 
         private List<SqlInstance> instances = new List<SqlInstance>();
+        private int probeRun;
 
         /// <summary>Την ενημερώνει όταν αλλάζει η επιλογή (για να γίνει διαθέσιμο το Επόμενο κουμπί).</summary>
         public event EventHandler SelectionChanged;
@@ -82,7 +83,18 @@ namespace TordaRo.UI
             Controls.Add(lblStatus);
             Controls.Add(bottom);
 
-            chkAll.CheckedChanged += async (s, e) => await ProbeAsync();
+            chkAll.CheckedChanged += async (s, e) =>
+            {
+                try
+                {
+                    await ProbeAsync();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Server probe failed.", ex);
+                    SetStatus("✖ Η δοκιμή σύνδεσης απέτυχε: " + ex.Message, Ui.Bad);
+                }
+            };
             Resize += (s, e) => lblStatus.MaximumSize = new Size(Math.Max(200, ClientSize.Width - 8), 0);
             btnAdmin.Click += (s, e) => ElevationRequested?.Invoke(this, EventArgs.Empty);
             Disposed += (s, e) => cancel.Cancel();
@@ -148,6 +160,7 @@ namespace TordaRo.UI
         private async Task ProbeAsync()
         {
             if (provider == null) return;
+            int run = ++probeRun;
 
             var erpInstances = instances.Where(IsErpInstance).ToList();
             var toProbe = instances;
@@ -169,6 +182,8 @@ namespace TordaRo.UI
             var probed = await Task.Run(() => chkAll.Checked
                                               ? SqlServerDiscovery.ProbeAll(toProbe, ws, provider, cancel.Token)
                                               : SqlServerDiscovery.ProbeErpFirst(toProbe, ws, provider, cancel.Token));
+            // The box was ticked again meanwhile: the newer probe shows its own result.
+            if (run != probeRun) return;
 
             foreach (var d in probed)
             {

@@ -572,6 +572,12 @@ namespace TordaRo.Erp.Sql
                     }
                     // Connection/network level failure - the next candidate may work.
                 }
+                catch (SqlException ex)
+                {
+                    // Connected, but the list of databases failed (a timeout, no permission).
+                    result.Error = SqlErp.Translate(ex, settings).Message;
+                    return result;
+                }
             }
             return result;
         }
