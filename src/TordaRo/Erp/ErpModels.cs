@@ -50,12 +50,12 @@ namespace TordaRo.Erp
 
         public const string HdikaAfm = "090028400";
 
-        public static System.Collections.Generic.IEnumerable<string> KnownFundAfms
+        public static IEnumerable<string> KnownFundAfms
         {
             get { return ByAfm.Keys.Concat(new[] { HdikaAfm }); }
         }
 
-        public static readonly IReadOnlyDictionary<string, (string current, string old)> ByAfm = new System.Collections.Generic.Dictionary<string, (string current, string old)>
+        public static readonly IReadOnlyDictionary<string, (string current, string old)> ByAfm = new Dictionary<string, (string current, string old)>
         {
             { "997478553", ("96", null) },
             { "090020695", ("16", "17") },
@@ -70,7 +70,7 @@ namespace TordaRo.Erp
         };
 
         /// <summary>Κωδικός ταμείου της ΗΔΙΚΑ → κωδικός ΦΣΑ (τρέχων, παλαιός).</summary>
-        public static readonly IReadOnlyDictionary<string, (string current, string old)> ByIdikaCode = new System.Collections.Generic.Dictionary<string, (string current, string old)>
+        public static readonly IReadOnlyDictionary<string, (string current, string old)> ByIdikaCode = new Dictionary<string, (string current, string old)>
         {
             { "37", ("31", "64") },
             { "41", ("27", "43") },
@@ -99,7 +99,7 @@ namespace TordaRo.Erp
 
         public static string Upper(string s)
         {
-            var gr = new System.Globalization.CultureInfo("el-GR");
+            var gr = new CultureInfo("el-GR");
             string u = (s ?? "").ToUpper(gr);
             // Αποβολή τόνου, να ταιριάζει και γράφεται με ή χωρίς.
             return u.Replace('Ά', 'Α').Replace('Έ', 'Ε').Replace('Ή', 'Η').Replace('Ί', 'Ι')
@@ -109,13 +109,13 @@ namespace TordaRo.Erp
         /// <summary>Μήνας (1-12) ονόματος, στη γενική (π.χ. «ΙΑΝΟΥΑΡΙΟΥ») ή στην ονομαστική («ΙΑΝΟΥΑΡΙΟΣ»)· 0 αν δεν βρεθεί.</summary>
         public static int MonthNumber(string upperName)
         {
-            int i = System.Array.IndexOf(GreekMonthsGenitive, upperName);
-            if (i < 0) i = System.Array.IndexOf(GreekMonthsNominative, upperName);
+            int i = Array.IndexOf(GreekMonthsGenitive, upperName);
+            if (i < 0) i = Array.IndexOf(GreekMonthsNominative, upperName);
             return i + 1;
         }
 
         /// <summary>Οι μήνες που εμφανίζονται στο κείμενο.</summary>
-        public static System.Collections.Generic.IEnumerable<ReferenceMonth> MonthsInText(string upperText)
+        public static IEnumerable<ReferenceMonth> MonthsInText(string upperText)
         {
             foreach (Match m in Regex.Matches(upperText, "(" + MonthNamePattern + ")\\s+(20\\d\\d)\\b"))
             {
@@ -159,7 +159,7 @@ namespace TordaRo.Erp
     }
 
     /// <summary>Μια βάση του ERP υποψήφια για έλεγχο.</summary>
-    internal sealed class ErpDatabaseCandidate : System.IComparable<ErpDatabaseCandidate>
+    internal sealed class ErpDatabaseCandidate : IComparable<ErpDatabaseCandidate>
     {
         /// <summary>Το όνομα της βάσης, όπως εμφανίζεται στον SQL Server.</summary>
         public string Name { get; set; }
@@ -168,7 +168,7 @@ namespace TordaRo.Erp
         public int ErpClientSessions { get; set; }
 
         /// <summary>Η πιο πρόσφατη ημερομηνία εγγραφής μέσα στη βάση, κατά τον πάροχο.</summary>
-        public System.DateTime? LastActivity { get; set; }
+        public DateTime? LastActivity { get; set; }
 
         public int NameRank { get; set; }
 
