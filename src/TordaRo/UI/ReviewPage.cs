@@ -76,7 +76,7 @@ namespace TordaRo.UI
         public ErpMonthResult Result { get; private set; }
 
         /// <summary>
-        /// Quaralia documents nobody left an opinion on: no code, not declared,
+        /// Unmapped documents nobody left an opinion on: no code, not declared,
         /// not ticked. These would otherwise vanish without a word.
         /// </summary>
         public List<ErpDocument> UnmappedDocuments =>
@@ -230,7 +230,7 @@ namespace TordaRo.UI
         public void Display(ErpMonthResult result)
         {
             Result = result;
-            // Codes decide which quaralia a document is even an quaralia for, so they
+            // Codes decide which FSA entry a document is even an entry for, so they
             // are assigned before the rows are drawn. Notes attach later, once the
             // duplicates between documents are known.
             DeclarationBuilder.ApplyCodes(result.Documents, settings);
@@ -347,7 +347,7 @@ namespace TordaRo.UI
                 settings.CodeOverrideLabels[doc.MappingKey] = doc.MappingLabel;
                 TrySaveSettings();
 
-                // Changing a fund code changes the whole quaralia, so every open
+                // Changing a fund code changes the whole mapping, so every open
                 // document of that fund moves with it.
                 foreach (var other in Result.Documents.Where(x => x.MappingKey == doc.MappingKey && !Locked(x)))
                 {
