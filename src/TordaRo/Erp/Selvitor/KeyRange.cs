@@ -54,14 +54,14 @@ namespace TordaRo.Erp.Selvitor
             SqlConnection connection, string table, string keyColumn, string column, long value, (int Min, int Max) bounds)
         {
             int low = bounds.Min, high = bounds.Max;
-            var high_row = FirstRowAtOrAfter(connection, table, keyColumn, column, high);
-            if (high_row == null || high_row.Value.Value < value) return null;
-            long highValue = high_row.Value.Value;
-            var low_row = FirstRowAtOrAfter(connection, table, keyColumn, column, low);
-            if (low_row == null) return null;
-            if (low_row.Value.Value >= value) return low;
-            long lowValue = low_row.Value.Value;
-            low = low_row.Value.Key + 1;
+            var highRow = FirstRowAtOrAfter(connection, table, keyColumn, column, high);
+            if (highRow == null || highRow.Value.Value < value) return null;
+            long highValue = highRow.Value.Value;
+            var lowRow = FirstRowAtOrAfter(connection, table, keyColumn, column, low);
+            if (lowRow == null) return null;
+            if (lowRow.Value.Value >= value) return low;
+            long lowValue = lowRow.Value.Value;
+            low = lowRow.Value.Key + 1;
             for (var round = 0; low < high; round++)
             {
                 long guess = round % 2 == 0 && highValue > lowValue
