@@ -173,15 +173,15 @@ namespace TordaRo.UI
                 return;
             }
 
-            var ws = login();
+            var currentLogin = login();
             SetStatus("⏳ Βρέθηκαν " + toProbe.Count + " SQL Server. Δοκιμή σύνδεσης με " +
-                      (ws.WindowsAuthentication
+                      (currentLogin.WindowsAuthentication
                            ? "τα στοιχεία των Windows"
-                           : "τον χρήστη SQL «" + ws.User + "»") + "…", Ui.Muted);
+                           : "τον χρήστη SQL «" + currentLogin.User + "»") + "…", Ui.Muted);
 
             var probed = await Task.Run(() => chkAll.Checked
-                                              ? SqlServerDiscovery.ProbeAll(toProbe, ws, provider, cancel.Token)
-                                              : SqlServerDiscovery.ProbeErpFirst(toProbe, ws, provider, cancel.Token));
+                                              ? SqlServerDiscovery.ProbeAll(toProbe, currentLogin, provider, cancel.Token)
+                                              : SqlServerDiscovery.ProbeErpFirst(toProbe, currentLogin, provider, cancel.Token));
             // The box was ticked again meanwhile: the newer probe shows its own result.
             if (run != probeRun) return;
 
@@ -248,7 +248,7 @@ namespace TordaRo.UI
             }
         }
 
-        private void SetStatus(string text, System.Drawing.Color color)
+        private void SetStatus(string text, Color color)
         {
             lblStatus.Text = text;
             lblStatus.ForeColor = color;
