@@ -279,12 +279,12 @@ ORDER BY tm.TM_DATE, tm.TM_ID;";
 
             // «Η.ΔΥ.Κ.Α.» (the «ΠΡΟΛΑΜΒΑΝΩ» programme) without a code is marked
             // as not declared and left out by default.
-            string uniqueFund = Upper(row.FundName).Replace(".", "").Replace(" ", "");
-            if (code == null && (uniqueFund.Contains("ΗΔΥΚΑ") || uniqueFund.Contains("ΗΔΙΚΑ")))
+            string compactFund = Upper(row.FundName).Replace(".", "").Replace(" ", "");
+            if (code == null && (compactFund.Contains("ΗΔΥΚΑ") || compactFund.Contains("ΗΔΙΚΑ")))
             {
                 document.NotDeclared = true;
                 document.IncludeByDefault = false;
-                document.Notes.Add("Η.ΔΥ.Κ.Α. (πρόγραμμα «ΠΡΟΛΑΜΒΑΝΩ»): δεν δηλώνεται στο ΦΣΑ.");
+                document.Notes.Add(FundCodes.HdikaNotDeclared);
                 return document;
             }
 
