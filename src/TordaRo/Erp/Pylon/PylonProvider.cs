@@ -99,7 +99,7 @@ namespace TordaRo.Erp.Pylon
                 SqlErp.QuoteName(database))))
             {
                 object value = cmd.ExecuteScalar();
-                if (value is DateTime) candidate.LastActivity = (DateTime)value;
+                if (value is DateTime date) candidate.LastActivity = date;
             }
             return candidate;
         }
@@ -172,7 +172,7 @@ namespace TordaRo.Erp.Pylon
                 if (kind == DocKind.Invoice)
                 {
                     var suggestion = SuggestCode(c, prescriptionTypes);
-                    c.Code = suggestion.Item1; c.Category = suggestion.Item2; c.CodeNote = suggestion.Item3;
+                    c.Code = suggestion.code; c.Category = suggestion.category; c.CodeNote = suggestion.note;
                     c.DuplicateKey = string.Join("|", d.TraderId, d.Tin, c.Code ?? c.Category, c.Period.ToKey(),
                         d.Total.ToString("0.00", CultureInfo.InvariantCulture));
                 }
@@ -333,25 +333,23 @@ namespace TordaRo.Erp.Pylon
         /// <summary>
         /// Προτεινόμενος κωδικός ΦΣΑ, κατηγορία για τη μνήμη των επιλογών και σημείωση προς τον χρήστη.
         /// </summary>
-        private static (string, string, string) SuggestCode(Classified c, Dictionary<string, PrescriptionType> prescriptionTypes)
+        private static (string code, string category, string note) SuggestCode(Classified c, Dictionary<string, PrescriptionType> prescriptionTypes)
         {
             var d = c.Doc;
             var link = c.Link;
             string fund = (link != null ? link.Fund : null) ?? (c.CustomerFund?.Code ?? "");
-            (string, string) byAfm;
-            FundCodes.ByAfm.TryGetValue(d.Tin, out byAfm);
-            (string, string) byIdika;
-            FundCodes.ByIdikaCode.TryGetValue(fund, out byIdika);
-            bool eopyy = fund == EopyyFund || (fund.Length == 0 && d.Tin == "997478553");
+            FundCodes.ByAfm.TryGetValue(d.Tin, out var byAfm);
+            FundCodes.ByIdikaCode.TryGetValue(fund, out var byIdika);
+            bool eopyy = fund == EopyyFund || (fund.Length == 0 && d.Tin == FundCodes.EopyyAfm);
             string text = FundCodes.Upper(d.Customer + " | " + c.CustomerFund?.Name) + " | " + c.LineText;
 
-            if (fund == ScreeningFund || d.Tin == "090028400")
-                return (null, "HDIKA", "Η.ΔΥ.Κ.Α. (πρόγραμμα «ΠΡΟΛΑΜΒΑΝΩ»): δεν δηλώνεται στο ΦΣΑ.");
+            if (fund == ScreeningFund || d.Tin == FundCodes.HdikaAfm)
+                return (null, "HDIKA", FundCodes.HdikaNotDeclared);
 
             PrescriptionType type = null;
             if (link != null && link.PrescriptionTypeId.Length > 0) prescriptionTypes.TryGetValue(link.PrescriptionTypeId, out type);
             if (type != null && type.Code == "#00003")
-                return (null, "HEPARINS", "Τιμολόγιο ηπαρινών (παλιά υπηρεσία): δεν δηλώνεται στο ΦΣΑ.");
+                return (null, "HEPARINS", FundCodes.HeparinsNotDeclared);
 
             string typeCode;
             if (type != null && PrescriptionTypeCodes.TryGetValue(type.Code, out typeCode))
@@ -363,15 +361,14 @@ namespace TordaRo.Erp.Pylon
 
             if (link != null && link.DependentFund.Length > 0)
             {
-                (string, string) dependent;
-                if (FundCodes.ByIdikaCode.TryGetValue(link.DependentFund, out dependent))
-                    return (dependent.Item1, "DEP" + link.DependentFund, null);
+                if (FundCodes.ByIdikaCode.TryGetValue(link.DependentFund, out var dependent))
+                    return (dependent.current, "DEP" + link.DependentFund, null);
                 return (null, "DEP" + link.DependentFund, "Τμήμα εκκαθάρισης για το ταμείο " + link.DependentFund + " που η εφαρμογή δεν γνωρίζει· επιλέξτε κωδικό ΦΣΑ. Η επιλογή σας θα θυμάται.");
             }
 
             if (type != null && (type.Code == "#00004" || FundCodes.MentionsHighCost(FundCodes.Upper(type.Name))))
             {
-                string highCost = byAfm.Item2 ?? byIdika.Item2;
+                string highCost = byAfm.old ?? byIdika.old;
                 if (highCost == null)
                     return (null, "FYK", "Φ.Υ.Κ. προς ταμείο χωρίς ξεχωριστό κωδικό Φ.Υ.Κ. στο ΦΣΑ· επιλέξτε κωδικό αν δηλώνεται. Η επιλογή σας θα θυμάται.");
                 return (highCost, "FYK", null);
@@ -384,32 +381,32 @@ namespace TordaRo.Erp.Pylon
                 if (part.HasValue && EopyyPartCodes.TryGetValue(part.Value, out partCode))
                 {
                     if (partCode == null)
-                        return (null, "HEPARINS", "Τιμολόγιο ηπαρινών (παλιά υπηρεσία): δεν δηλώνεται στο ΦΣΑ.");
+                        return (null, "HEPARINS", FundCodes.HeparinsNotDeclared);
                     return (partCode, "PART" + part.Value, null);
                 }
                 if (type != null && type.Code == "#00001")
                     return ("96", "PT#00001", null);
                 var fromText = TextCode(text);
-                if (fromText.Item1 != null)
-                    return (fromText.Item1, fromText.Item2, null);
+                if (fromText.code != null)
+                    return (fromText.code, fromText.category, null);
                 if (link == null)
                     return ("96", "EOPYY", null);
                 return (null, "PART" + link.Part, "Τμήμα εκκαθάρισης ΕΟΠΥΥ που η εφαρμογή δεν γνωρίζει (" + link.Part + ")· επιλέξτε κωδικό ΦΣΑ. Η επιλογή σας θα θυμάται.");
             }
 
-            string main = byAfm.Item1 ?? byIdika.Item1;
+            string main = byAfm.current ?? byIdika.current;
             if (main == null)
                 return (null, "FUND" + fund, "Ταμείο που η εφαρμογή δεν γνωρίζει (" + (c.CustomerFund?.Name ?? d.Customer) + ")· επιλέξτε κωδικό ΦΣΑ αν δηλώνεται. Η επιλογή σας θα θυμάται.");
             if (FundCodes.MentionsHighCost(text))
             {
-                string highCost = byAfm.Item2 ?? byIdika.Item2;
+                string highCost = byAfm.old ?? byIdika.old;
                 if (highCost != null) return (highCost, "FYK", null);
             }
             return (main, "MAIN", null);
         }
 
         /// <summary>Κωδικός ΦΣΑ και κατηγορία από το κείμενο του παραστατικού (ΕΟΠΥΥ).</summary>
-        private static (string, string) TextCode(string text)
+        private static (string code, string category) TextCode(string text)
         {
             if (text.Contains("ΔΙΑΚΙΝΗΣ")) return ("99", "DIAKINISI");
             if (text.Contains("ΡΑΝΤΕΒΟΥ")) return ("95", "APPOINTMENT");
