@@ -28,11 +28,11 @@ namespace TordaRo.Erp.Dioscourides
         {
             string escaped = SqlErp.QuoteName(database).Replace("'", "''");
             // Όλοι οι πίνακες πρέπει να υπάρχουν· αλλιώς η βάση δεν παρουσιάζεται καθόλου.
-            string missing = string.Join(" AND ",
+            string tables = string.Join(" AND ",
                 RequiredTables.Select(t => "OBJECT_ID(N'" + escaped + ".dbo." + t + "') IS NOT NULL"));
-            using (SqlCommand ok = SqlErp.Command(masterConnection, "SELECT CASE WHEN " + missing + " THEN 1 ELSE 0 END"))
+            using (SqlCommand check = SqlErp.Command(masterConnection, "SELECT CASE WHEN " + tables + " THEN 1 ELSE 0 END"))
             {
-                if (Convert.ToInt32(ok.ExecuteScalar()) != 1) return null;
+                if (Convert.ToInt32(check.ExecuteScalar()) != 1) return null;
             }
 
             var candidate = new ErpDatabaseCandidate
@@ -44,7 +44,7 @@ namespace TordaRo.Erp.Dioscourides
             using (SqlCommand last = SqlErp.Command(masterConnection, "SELECT MAX(HME_PAR) FROM " + SqlErp.QuoteName(database) + ".dbo.DP_PAR_HEAD WHERE HME_PAR < DATEADD(day, 2, GETDATE())"))
             {
                 object value = last.ExecuteScalar();
-                if (value is DateTime) candidate.LastActivity = (DateTime)value;
+                if (value is DateTime date) candidate.LastActivity = date;
             }
 
             try
@@ -116,23 +116,23 @@ namespace TordaRo.Erp.Dioscourides
                 .Where(h => { DocType t; return types.TryGetValue(h.Type, out t) && t.Consumables; })
                 .Select(h => h.CustomerKey).Distinct().ToList();
             // Ιστορικό κειμένων ανά πελάτη με τιμολόγια αναλωσίμων.
-            var plCustomerHistory = CustomerHistory(data, customers, edapyCustomers,
+            var customerHistory = CustomerHistory(data, customers, edapyCustomers,
                 month.Start.AddMonths(-24), month.LastIssueExclusive);
             cancellation.ThrowIfCancellationRequested();
 
             // Ακυρωτικά και πιστωτικά που δείχνουν το παραστατικό που ακυρώνουν.
-            var plCancel = headers.Where(h => h.Cancels.Length > 0 && h.Number.Length > 0
+            var cancelling = headers.Where(h => h.Cancels.Length > 0 && h.Number.Length > 0
                     && h.Status != "9" && types.ContainsKey(h.Type)
                     && (types[h.Type].Kind == DocKind.Cancellation || types[h.Type].Kind == DocKind.Credit))
                 .ToList();
-            var cancelled9 = new HashSet<string>(plCancel
+            var cancelledKeys = new HashSet<string>(cancelling
                 .Where(h => types[h.Type].Kind == DocKind.Cancellation)
                 .Select(h => CancelKey(h.CustomerKey, h.Cancels, h.Total)), StringComparer.OrdinalIgnoreCase);
-            var invoiceReplaced = plCancel.Where(h => types[h.Type].Kind == DocKind.Credit)
+            var invoiceReplaced = cancelling.Where(h => types[h.Type].Kind == DocKind.Credit)
                 .GroupBy(h => CancelKey(h.CustomerKey, h.Cancels, h.Total), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
-            List<string> plReversed = new List<string>();
+            List<string> reversed = new List<string>();
             foreach (Header h in headers)
             {
                 DocType type;
@@ -149,19 +149,19 @@ namespace TordaRo.Erp.Dioscourides
                 string mixedPeriodNote;
                 ReferenceMonth declaredMonth = ReferenceMonth.DeclaredWith(period, h.Date, out mixedPeriodNote);
                 if (declaredMonth != month) continue;
-                if (h.Status == "9" || cancelled9.Contains(CancelKey(h.CustomerKey, h.Number, h.Total))) { cancelled++; continue; }
+                if (h.Status == "9" || cancelledKeys.Contains(CancelKey(h.CustomerKey, h.Number, h.Total))) { cancelled++; continue; }
                 Header replacing;
                 if (type.Kind == DocKind.Invoice && invoiceReplaced.TryGetValue(CancelKey(h.CustomerKey, h.Number, h.Total), out replacing))
                 {
-                    plReversed.Add(h.Number + " → " + replacing.Number);
+                    reversed.Add(h.Number + " → " + replacing.Number);
                     continue;
                 }
-                var presc = allEdapy.Where(e => string.Equals(e.Customer, customer.Code, StringComparison.OrdinalIgnoreCase)
+                var prescribed = allEdapy.Where(e => string.Equals(e.Customer, customer.Code, StringComparison.OrdinalIgnoreCase)
                     && e.Month == period).ToList();
-                List<HistoryText> plHist;
-                plCustomerHistory.TryGetValue(h.CustomerKey, out plHist);
-                ErpDocument doc = ToDocument(h, type, customer, lines, lineText, period, declaredMonth, presc,
-                    (plHist ?? new List<HistoryText>()).Where(x => x.Id != h.Id).ToList());
+                List<HistoryText> history;
+                customerHistory.TryGetValue(h.CustomerKey, out history);
+                ErpDocument doc = ToDocument(h, type, customer, lines, lineText, period, declaredMonth, prescribed,
+                    (history ?? new List<HistoryText>()).Where(x => x.Id != h.Id).ToList());
                 // Τιμολόγια με τύπο τιμολόγησης ΕΟΠΥΥ: κατηγορία η ονομασία του τύπου στο ERP.
                 string eopyyCategory;
                 if (doc.MappingKey.Contains(":EOP-") && eopyyTypeNames.TryGetValue(h.EopyyType, out eopyyCategory))
@@ -177,13 +177,13 @@ namespace TordaRo.Erp.Dioscourides
             if (cancelled > 0) result.Messages.Add(cancelled == 1
                 ? "1 ακυρωμένο παραστατικό ταμείου δεν λαμβάνεται υπόψη."
                 : cancelled + " ακυρωμένα παραστατικά ταμείων δεν λαμβάνονται υπόψη.");
-            if (plReversed.Count > 0) result.Messages.Add((plReversed.Count == 1
-                ? "1 τιμολόγιο αντιλογίστηκε" : plReversed.Count + " τιμολόγια αντιλογίστηκαν")
-                + " ολόκληρα με πιστωτικό και δεν λαμβάνονται υπόψη (" + string.Join(", ", plReversed) + ").");
+            if (reversed.Count > 0) result.Messages.Add((reversed.Count == 1
+                ? "1 τιμολόγιο αντιλογίστηκε" : reversed.Count + " τιμολόγια αντιλογίστηκαν")
+                + " ολόκληρα με πιστωτικό και δεν λαμβάνονται υπόψη (" + string.Join(", ", reversed) + ").");
 
             Log.Info(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "ΔΙΟΣΚΟΥΡΙΔΗΣ {0}: {1} documents, {2} cancelled and {3} reversed left out.",
-                month.ToKey(), result.Documents.Count, cancelled, plReversed.Count));
+                month.ToKey(), result.Documents.Count, cancelled, reversed.Count));
             return result;
         }
 
@@ -599,7 +599,7 @@ ORDER BY h.HME_PAR, h.RN_DP_PAR_HEAD";
                 PeriodFrom = period.Start,
                 PeriodTo = period.EndExclusive.AddDays(-1),
                 ReferenceMonth = reference,
-                Fund = (customer.Afm == "997478553" ? "Ε.Ο.Π.Υ.Υ." : customer.Name) + (string.IsNullOrEmpty(customer.Code) ? "" : " [" + customer.Code + "]"),
+                Fund = (customer.Afm == FundCodes.EopyyAfm ? "Ε.Ο.Π.Υ.Υ." : customer.Name) + (string.IsNullOrEmpty(customer.Code) ? "" : " [" + customer.Code + "]"),
                 Category = title == null ? null : (title.Length > 80 ? title.Substring(0, 80) + "…" : title),
                 // Πιστωτικά: αρνητικά ποσά.
                 Net = credit ? -Math.Abs(net) : net,
@@ -631,10 +631,9 @@ ORDER BY h.HME_PAR, h.RN_DP_PAR_HEAD";
         private static Tuple<string, string, string> SuggestCode(Header h, DocType type, Customer customer,
                                                                  string lineText, List<EdapyItem> prescribed, List<HistoryText> history)
         {
-            bool isEopyy = customer.Afm == "997478553";
-            (string, string) fund;
-            FundCodes.ByAfm.TryGetValue(customer.Afm ?? "", out fund);
-            string HintMain() { return fund.Item1 == null ? "" : " (πιθανώς " + fund.Item1 + ")"; }
+            bool isEopyy = customer.Afm == FundCodes.EopyyAfm;
+            FundCodes.ByAfm.TryGetValue(customer.Afm ?? "", out var fund);
+            string HintMain() { return fund.current == null ? "" : " (πιθανώς " + fund.current + ")"; }
 
             string upperCustomer = FundCodes.Upper(customer.Name + " | " + customer.Title);
             string t = upperCustomer + " | " + lineText;
@@ -650,16 +649,16 @@ ORDER BY h.HME_PAR, h.RN_DP_PAR_HEAD";
                 {
                     if (eopyyCode == null)
                         return Tuple.Create((string)null, "EOP-" + h.EopyyType.ToUpperInvariant(),
-                            "Τιμολόγιο ηπαρινών (παλιά υπηρεσία): δεν δηλώνεται στο ΦΣΑ.");
+                            FundCodes.HeparinsNotDeclared);
                     return Tuple.Create(eopyyCode, "EOP-" + h.EopyyType.ToUpperInvariant(), (string)null);
                 }
                 return Tuple.Create((string)null, "EOP-" + h.EopyyType.ToUpperInvariant(),
                     "Τύπος τιμολόγησης ΕΟΠΥΥ «" + h.EopyyType + "» που η εφαρμογή δεν γνωρίζει· επιλέξτε κωδικό ΦΣΑ. "
                     + "Η επιλογή σας θα θυμάται.");
             }
-            if (customer.Afm == "090028400")
+            if (customer.Afm == FundCodes.HdikaAfm)
                 return Tuple.Create((string)null, "HDIKA",
-                    "Η.ΔΥ.Κ.Α. (πρόγραμμα «ΠΡΟΛΑΜΒΑΝΩ»): δεν δηλώνεται στο ΦΣΑ.");
+                    FundCodes.HdikaNotDeclared);
             // Διορθωτικό παραστατικό (αντιλογισμός/περικοπή): συνήθως δεν δηλώνεται.
             if (lineText.Contains("ΑΝΤΙΛΟΓΙΣΜ") || lineText.Contains("ΠΕΡΙΚΟΠ"))
                 return Tuple.Create((string)null, "CORRECTION",
@@ -672,7 +671,7 @@ ORDER BY h.HME_PAR, h.RN_DP_PAR_HEAD";
             if (Regex.IsMatch(t, @"ΠΡΟΣΩΠ\S*\s*Γ?ΙΑΤΡ"))
                 return Tuple.Create("63", "PERSONAL-DOCTOR", (string)null);
             // Ηπαρίνες: δεν δηλώνονται στο ΦΣΑ.
-            if (t.Contains("ΗΠΑΡΙΝ")) return Tuple.Create((string)null, "HEPARINS", "Τιμολόγιο ηπαρινών (παλιά υπηρεσία): δεν δηλώνεται στο ΦΣΑ.");
+            if (t.Contains("ΗΠΑΡΙΝ")) return Tuple.Create((string)null, "HEPARINS", FundCodes.HeparinsNotDeclared);
 
             bool euCategory = t.Contains("Ε.Κ.Α.Α") || t.Contains("ΕΚΑΑ") || t.Contains("ΕΥΡΩΠ") || (customerCat != null && european);
 
@@ -743,15 +742,14 @@ ORDER BY h.HME_PAR, h.RN_DP_PAR_HEAD";
                     "Τιμολόγιο προς ΕΟΠΥΥ χωρίς τύπο τιμολόγησης ΕΟΠΥΥ (π.χ. πώληση ειδών)· επιλέξτε κωδικό ΦΣΑ αν δηλώνεται. Η επιλογή σας θα θυμάται.");
             }
 
-            string mainCode = fund.Item1, fykCode = fund.Item2;
+            string mainCode = fund.current, fykCode = fund.old;
             if (mainCode == null)
             {
                 // Ταμείο χωρίς γνωστό ΑΦΜ: αν όλα τα ταμεία ΗΔΙΚΑ (IDIKA_ASF_TAM_CODE) του
                 // πελάτη δίνουν τον ίδιο γνωστό κωδικό ΦΣΑ, αυτός.
                 var family = customer.IdikaFunds.Select(f =>
                 {
-                    (string, string) idika;
-                    return FundCodes.ByIdikaCode.TryGetValue(f.ToString(System.Globalization.CultureInfo.InvariantCulture), out idika) ? idika.Item1 : null;
+                    return FundCodes.ByIdikaCode.TryGetValue(f.ToString(System.Globalization.CultureInfo.InvariantCulture), out var idika) ? idika.current : null;
                 }).Distinct().ToList();
                 if (family.Count == 1 && family[0] != null) mainCode = family[0];
             }
