@@ -53,7 +53,7 @@ namespace TordaRo.Erp.Selvitor
                 "SELECT TOP (1) DateTime FROM " + quoted + ".dbo.Transactions ORDER BY ΚΩΔ_ΣΥΝΑΛΛΑΓΗΣ DESC"))
             {
                 object v = cmd.ExecuteScalar();
-                if (v is DateTime) candidate.LastActivity = (DateTime)v;
+                if (v is DateTime date) candidate.LastActivity = date;
             }
 
             try
@@ -80,7 +80,7 @@ namespace TordaRo.Erp.Selvitor
         private const int ServiceInvoice = 9;        // ΤΙΜΟΛΟΓΙΟ ΠΑΡΟΧΗΣ ΥΠΗΡΕΣΙΩΝ
         private const int InvoiceDeliveryNote = 4;   // ΤΙΜΟΛΟΓΙΟ ΔΕΛΤΙΟΥ ΑΠΟΣΤΟΛΗΣ
 
-        private static readonly int[] FundDocumentTypes = { 4, 5, 7, 8, 9 };
+        private static readonly int[] FundDocumentTypes = { InvoiceDeliveryNote, SalesInvoice, CreditInvoice, CancellingDocument, ServiceInvoice };
         private static readonly string[] RequiredTables =
             { "CashExtras", "InvoiceImagesCompressed", "SocialInsurances", "Customer", "Transactions", "Invoices" };
 
@@ -300,7 +300,7 @@ ORDER BY ce.PrKey";
         private static ReferenceMonth ReferenceMonthOf(Header h, StoredInvoice stored, out string note)
         {
             note = null;
-            string v = Upper((stored != null ? stored.ItemText : null) ?? "");
+            string v = Upper(stored?.ItemText ?? "");
             var chained = Regex.Match(v, @"ΜΗΝΩΝ\s+(" + MonthNames + @")(?:\s+20\d\d)?\s*-\s*(" + MonthNames + @")\s+(20\d\d)\b");
             if (chained.Success)
             {
@@ -311,16 +311,16 @@ ORDER BY ce.PrKey";
             }
 
             // The explicit target month field.
-            Match tfm = stored == null || stored.TargetYearMonth == null
+            Match target = stored == null || stored.TargetYearMonth == null
                 ? null : Regex.Match(stored.TargetYearMonth, @"^\s*(\d{4})\D+(\d{1,2})\s*$");
-            if (tfm != null && tfm.Success)
+            if (target != null && target.Success)
             {
-                int year = int.Parse(tfm.Groups[1].Value, CultureInfo.InvariantCulture);
-                int part = int.Parse(tfm.Groups[2].Value, CultureInfo.InvariantCulture);
+                int year = int.Parse(target.Groups[1].Value, CultureInfo.InvariantCulture);
+                int part = int.Parse(target.Groups[2].Value, CultureInfo.InvariantCulture);
                 if (part >= 1 && part <= 12) return new ReferenceMonth(year, part);
             }
 
-            string text = Upper((stored != null ? stored.ItemText : null) + " | " + (stored != null ? stored.Name : null));
+            string text = Upper(stored?.ItemText + " | " + stored?.Name);
             Match month = Regex.Match(text, @"(" + MonthNames + @")\s+(20\d\d)\b");
             if (month.Success)
             {
@@ -347,14 +347,12 @@ ORDER BY ce.PrKey";
         {
             FundCustomer customer;
             funds.TryGetValue(h.CustomerId, out customer);
-            string afm = !string.IsNullOrEmpty(stored != null ? stored.Afm : null)
-                ? stored.Afm : (customer != null ? customer.Afm : null) ?? "";
-            string name = !string.IsNullOrEmpty(stored != null ? stored.Name : null) ? stored.Name : h.CustomerName;
+            string afm = !string.IsNullOrEmpty(stored?.Afm)
+                ? stored.Afm : customer?.Afm ?? "";
+            string name = !string.IsNullOrEmpty(stored?.Name) ? stored.Name : h.CustomerName;
 
             bool credit = h.DocumentType == CreditInvoice;
-            string documentType;
-            string typeName;
-            documentType = docTypes.TryGetValue(h.DocumentType, out typeName) ? typeName : "Παραστατικό " + h.DocumentType;
+            string documentType = docTypes.TryGetValue(h.DocumentType, out string typeName) ? typeName : "Παραστατικό " + h.DocumentType;
 
             var suggestion = SuggestCode(afm, name, stored, h.DocumentType);
             string suggestedCode = suggestion.Code;
@@ -385,7 +383,7 @@ ORDER BY ce.PrKey";
             document.NotDeclared = group == "HEPARINS";
 
             if (hint != null) document.Notes.Add(document.NotDeclared
-                ? "Τιμολόγιο ηπαρινών (παλιά υπηρεσία): δεν δηλώνεται στο ΦΣΑ."
+                ? FundCodes.HeparinsNotDeclared
                 : hint);
             if (credit)
             {
@@ -407,7 +405,7 @@ ORDER BY ce.PrKey";
             if (stored == null)
                 document.Notes.Add("Το αποθηκευμένο παραστατικό δεν διαβάστηκε· ο κωδικός προέκυψε από το όνομα του πελάτη.");
 
-            if (!string.IsNullOrEmpty(stored != null ? stored.ItemText : null))
+            if (!string.IsNullOrEmpty(stored?.ItemText))
                 document.Category = stored.ItemText.Length > 80 ? stored.ItemText.Substring(0, 80) + "…" : stored.ItemText;
 
             return document;
@@ -417,7 +415,7 @@ ORDER BY ce.PrKey";
             string afm, string name, StoredInvoice stored, int documentType)
         {
             // Services that the customer name or the printed items name directly.
-            string text = Upper((name ?? "") + " | " + (stored != null ? stored.ItemText : null));
+            string text = Upper((name ?? "") + " | " + stored?.ItemText);
             bool euro = (stored != null && stored.ForEuMembers)
                 || text.Contains("ΕΥΡΩΠ") || text.Contains("Ε.Κ.Α.Α") || text.Contains("ΕΚΑΑ");
             bool serviceInvoice = documentType == ServiceInvoice;
@@ -474,10 +472,10 @@ ORDER BY ce.PrKey";
 
             // A category in parentheses in an EOPYY customer name is kept as its own group,
             // so the user's single choice is reused.
-            Match act = Regex.Match(name ?? "", @"\(([^)]*)\)");
-            if (eopyy && act.Success)
-                return (null, "EOPYY:" + Upper(act.Groups[1].Value).Trim(),
-                    "Κατηγορία ΕΟΠΥΥ «" + act.Groups[1].Value.Trim()
+            Match category = Regex.Match(name ?? "", @"\(([^)]*)\)");
+            if (eopyy && category.Success)
+                return (null, "EOPYY:" + Upper(category.Groups[1].Value).Trim(),
+                    "Κατηγορία ΕΟΠΥΥ «" + category.Groups[1].Value.Trim()
                     + "» που η εφαρμογή δεν γνωρίζει· επιλέξτε κωδικό ΦΣΑ αν δηλώνεται. Η επιλογή σας θα θυμάται.");
             if (code != null)
             {
@@ -652,7 +650,7 @@ ORDER BY ce.PrKey";
                 bool Flag(string field)
                 {
                     object v;
-                    return invoice.Fields.TryGetValue(field, out v) && v is bool && (bool)v;
+                    return invoice.Fields.TryGetValue(field, out v) && v is bool flag && flag;
                 }
             }
         }
