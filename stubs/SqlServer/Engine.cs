@@ -325,16 +325,16 @@ namespace SqlServerStandIn
             {
                 case "sys.databases":
                     return Make(new[] { "name", "database_id", "state", "state_desc", "collation_name", "user_access" },
-                        new[] { sys, SqlType.Int, SqlType.TinyInt, new SqlType(K.NVarChar, 60), sys, SqlType.TinyInt },
+                        new[] { sys, SqlType.Int, SqlType.TinyInt, new SqlType(SqlKind.NVarChar, 60), sys, SqlType.TinyInt },
                         () => server.Catalog.Databases.Values.OrderBy(d => d.Id).Select(d => new object[] { d.Name, d.Id, (byte)0, "ONLINE", StandInServer.CollationName, (byte)0 }));
                 case "sys.dm_exec_sessions":
                     return Make(new[] { "session_id", "login_time", "host_name", "program_name", "login_name", "status", "database_id", "is_user_process" },
-                        new[] { SqlType.SmallInt, SqlType.DateTime, sys, sys, sys, new SqlType(K.NVarChar, 30), SqlType.SmallInt, SqlType.Bit },
+                        new[] { SqlType.SmallInt, SqlType.DateTime, sys, sys, sys, new SqlType(SqlKind.NVarChar, 30), SqlType.SmallInt, SqlType.Bit },
                         () => server.Sessions().Select(s => new object[] { (short)s.Id, s.LoginTime, s.Host, s.Program, s.Login,
                             s == session ? "running" : "sleeping", (short)s.Database.Id, true }));
                 case "information_schema.columns":
                     return Make(new[] { "TABLE_CATALOG", "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME", "ORDINAL_POSITION", "IS_NULLABLE", "DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH" },
-                        new[] { sys, sys, sys, sys, SqlType.Int, new SqlType(K.VarChar, 3), sys, SqlType.Int },
+                        new[] { sys, sys, sys, sys, SqlType.Int, new SqlType(SqlKind.VarChar, 3), sys, SqlType.Int },
                         () => db.Tables.Values.SelectMany(t => t.Columns.Select((c, i) => new object[]
                         {
                             db.Name, "dbo", t.Name, c.Name, i + 1, c.Nullable ? "YES" : "NO", c.Type.Name,
@@ -487,16 +487,16 @@ namespace SqlServerStandIn
                 case IntegerLiteral i:
                     {
                         long v = long.Parse(i.Value, CultureInfo.InvariantCulture);
-                        return v <= int.MaxValue ? Const((int)v, SqlType.Int) : Const((decimal)v, new SqlType(K.Numeric, 0, i.Value.Length, 0));
+                        return v <= int.MaxValue ? Const((int)v, SqlType.Int) : Const((decimal)v, new SqlType(SqlKind.Numeric, 0, i.Value.Length, 0));
                     }
                 case NumericLiteral n:
                     {
                         var v = decimal.Parse(n.Value, NumberStyles.Float, CultureInfo.InvariantCulture);
                         int scale = n.Value.Contains('.') ? n.Value.Length - n.Value.IndexOf('.') - 1 : 0;
-                        return Const(v, new SqlType(K.Numeric, 0, Math.Max(n.Value.Count(char.IsDigit), 1), scale));
+                        return Const(v, new SqlType(SqlKind.Numeric, 0, Math.Max(n.Value.Count(char.IsDigit), 1), scale));
                     }
                 case StringLiteral s:
-                    return Const(s.Value, new SqlType(s.IsNational ? K.NVarChar : K.VarChar, Math.Max(s.Value.Length, 1)));
+                    return Const(s.Value, new SqlType(s.IsNational ? SqlKind.NVarChar : SqlKind.VarChar, Math.Max(s.Value.Length, 1)));
                 case NullLiteral _:
                     return Const(null, SqlType.Int);
                 case BinaryLiteral b:
@@ -504,7 +504,7 @@ namespace SqlServerStandIn
                         var hex = b.Value.Substring(2);
                         if (hex.Length % 2 == 1) hex = "0" + hex;
                         var bytes = Enumerable.Range(0, hex.Length / 2).Select(k => Convert.ToByte(hex.Substring(k * 2, 2), 16)).ToArray();
-                        return Const(bytes, new SqlType(K.VarBinary, Math.Max(bytes.Length, 1)));
+                        return Const(bytes, new SqlType(SqlKind.VarBinary, Math.Max(bytes.Length, 1)));
                     }
                 case VariableReference variable:
                     {
@@ -580,7 +580,7 @@ namespace SqlServerStandIn
                 bool unicode = x.Type.IsUnicode || y.Type.IsUnicode;
                 int length = x.Type.Length < 0 || y.Type.Length < 0 ? -1 : x.Type.Length + y.Type.Length;
                 if (length > (unicode ? 4000 : 8000)) length = -1;
-                var type = new SqlType(unicode ? K.NVarChar : K.VarChar, length);
+                var type = new SqlType(unicode ? SqlKind.NVarChar : SqlKind.VarChar, length);
                 return new Ex { Type = type, Eval = c => { var a = x.Eval(c); var b = a == null ? null : y.Eval(c); return b == null ? null : Values.Text(a) + Values.Text(b); } };
             }
             if (x.Type.IsDate || y.Type.IsDate)
@@ -594,18 +594,18 @@ namespace SqlServerStandIn
                     Eval = c =>
                     {
                         var d = date.Eval(c); var n = d == null ? null : days.Eval(c);
-                        return n == null ? null : Values.Convert(((DateTime)d).AddDays((subtract ? -1 : 1) * Convert.ToDouble(Values.Convert(n, new SqlType(K.Float)))), date.Type);
+                        return n == null ? null : Values.Convert(((DateTime)d).AddDays((subtract ? -1 : 1) * Convert.ToDouble(Values.Convert(n, new SqlType(SqlKind.Float)))), date.Type);
                     },
                 };
             }
             var numeric = x.Type.IsNumeric ? (y.Type.IsNumeric ? Values.Higher(x.Type, y.Type) : x.Type) : y.Type.IsNumeric ? y.Type : null;
-            if (numeric == null || x.Type.IsBinary || y.Type.IsBinary || x.Type.Kind == K.UniqueIdentifier || y.Type.Kind == K.UniqueIdentifier)
+            if (numeric == null || x.Type.IsBinary || y.Type.IsBinary || x.Type.Kind == SqlKind.UniqueIdentifier || y.Type.Kind == SqlKind.UniqueIdentifier)
                 throw new SqlError(402, "The data types " + x.Type.Name + " and " + y.Type.Name + " are incompatible in the " + (subtract ? "subtract" : "add") + " operator.");
-            if (numeric.Kind == K.Decimal || numeric.Kind == K.Numeric)
-                numeric = new SqlType(K.Decimal, 0, 38, Math.Max(x.Type.IsExact ? x.Type.Scale : 0, y.Type.IsExact ? y.Type.Scale : 0));
-            else if (numeric.Kind == K.Bit || numeric.Kind == K.Real) numeric = numeric.Kind == K.Bit ? SqlType.Int : new SqlType(K.Float);
+            if (numeric.Kind == SqlKind.Decimal || numeric.Kind == SqlKind.Numeric)
+                numeric = new SqlType(SqlKind.Decimal, 0, 38, Math.Max(x.Type.IsExact ? x.Type.Scale : 0, y.Type.IsExact ? y.Type.Scale : 0));
+            else if (numeric.Kind == SqlKind.Bit || numeric.Kind == SqlKind.Real) numeric = numeric.Kind == SqlKind.Bit ? SqlType.Int : new SqlType(SqlKind.Float);
             var result = numeric;
-            bool floating = result.Kind == K.Float;
+            bool floating = result.Kind == SqlKind.Float;
             return new Ex
             {
                 Type = result,
@@ -632,9 +632,9 @@ namespace SqlServerStandIn
             {
                 var same = typed.Where(t => t.IsString == top.IsString).ToList();
                 int length = same.Any(t => t.Length < 0) ? -1 : same.Max(t => t.Length);
-                return new SqlType(top.Kind == K.Char ? K.VarChar : top.Kind == K.NChar ? K.NVarChar : top.Kind, length);
+                return new SqlType(top.Kind == SqlKind.Char ? SqlKind.VarChar : top.Kind == SqlKind.NChar ? SqlKind.NVarChar : top.Kind, length);
             }
-            if (top.Kind == K.Decimal || top.Kind == K.Numeric)
+            if (top.Kind == SqlKind.Decimal || top.Kind == SqlKind.Numeric)
                 return new SqlType(top.Kind, 0, 38, typed.Where(t => t.IsExact).Max(t => t.Scale));
             return top;
         }
@@ -712,7 +712,7 @@ namespace SqlServerStandIn
                     {
                         Arity(1, 1);
                         var x = Arg(0);
-                        var type = new SqlType(x.Type.IsUnicode ? K.NVarChar : K.VarChar, x.Type.IsString ? x.Type.Length : 30);
+                        var type = new SqlType(x.Type.IsUnicode ? SqlKind.NVarChar : SqlKind.VarChar, x.Type.IsString ? x.Type.Length : 30);
                         bool left = fn == "LTRIM";
                         return new Ex { Type = type, Eval = c => { var v = Values.Text(x.Eval(c)); return v == null ? null : left ? v.TrimStart(' ') : v.TrimEnd(' '); } };
                     }

@@ -145,10 +145,10 @@ namespace SqlServerStandIn
         {
             switch (t.Kind)
             {
-                case K.Text: return new SqlType(K.VarChar, -1);
-                case K.NText: return new SqlType(K.NVarChar, -1);
-                case K.Image: return new SqlType(K.VarBinary, -1);
-                case K.Decimal: case K.Numeric: return t.Precision == 0 ? new SqlType(t.Kind, 0, 18, t.Scale) : t;
+                case SqlKind.Text: return new SqlType(SqlKind.VarChar, -1);
+                case SqlKind.NText: return new SqlType(SqlKind.NVarChar, -1);
+                case SqlKind.Image: return new SqlType(SqlKind.VarBinary, -1);
+                case SqlKind.Decimal: case SqlKind.Numeric: return t.Precision == 0 ? new SqlType(t.Kind, 0, 18, t.Scale) : t;
                 default: return (t.IsString || t.IsBinary) && (t.Length > (t.IsUnicode ? 4000 : 8000) || t.Length == 0) ? new SqlType(t.Kind, -1) : t;
             }
         }
@@ -157,21 +157,21 @@ namespace SqlServerStandIn
         {
             switch (t.Kind)
             {
-                case K.Bit: Byte(0x68); Byte(1); break;
-                case K.TinyInt: case K.SmallInt: case K.Int: case K.BigInt: Byte(0x26); Byte(t.ByteLength); break;
-                case K.Decimal: case K.Numeric: Byte(t.Kind == K.Decimal ? 0x6A : 0x6C); Byte(t.ByteLength); Byte(t.Precision); Byte(t.Scale); break;
-                case K.Money: case K.SmallMoney: Byte(0x6E); Byte(t.ByteLength); break;
-                case K.Float: case K.Real: Byte(0x6D); Byte(t.ByteLength); break;
-                case K.DateTime: case K.SmallDateTime: Byte(0x6F); Byte(t.ByteLength); break;
-                case K.Date: Byte(0x28); break;
-                case K.DateTime2: Byte(0x2A); Byte(t.Scale); break;
-                case K.UniqueIdentifier: Byte(0x24); Byte(16); break;
-                case K.Binary: case K.VarBinary:
-                    Byte(t.Kind == K.Binary ? 0xAD : 0xA5);
+                case SqlKind.Bit: Byte(0x68); Byte(1); break;
+                case SqlKind.TinyInt: case SqlKind.SmallInt: case SqlKind.Int: case SqlKind.BigInt: Byte(0x26); Byte(t.ByteLength); break;
+                case SqlKind.Decimal: case SqlKind.Numeric: Byte(t.Kind == SqlKind.Decimal ? 0x6A : 0x6C); Byte(t.ByteLength); Byte(t.Precision); Byte(t.Scale); break;
+                case SqlKind.Money: case SqlKind.SmallMoney: Byte(0x6E); Byte(t.ByteLength); break;
+                case SqlKind.Float: case SqlKind.Real: Byte(0x6D); Byte(t.ByteLength); break;
+                case SqlKind.DateTime: case SqlKind.SmallDateTime: Byte(0x6F); Byte(t.ByteLength); break;
+                case SqlKind.Date: Byte(0x28); break;
+                case SqlKind.DateTime2: Byte(0x2A); Byte(t.Scale); break;
+                case SqlKind.UniqueIdentifier: Byte(0x24); Byte(16); break;
+                case SqlKind.Binary: case SqlKind.VarBinary:
+                    Byte(t.Kind == SqlKind.Binary ? 0xAD : 0xA5);
                     UShort(t.Length < 0 ? 0xFFFF : t.Length);
                     break;
                 default:
-                    Byte(t.Kind == K.Char ? 0xAF : t.Kind == K.VarChar ? 0xA7 : t.Kind == K.NChar ? 0xEF : 0xE7);
+                    Byte(t.Kind == SqlKind.Char ? 0xAF : t.Kind == SqlKind.VarChar ? 0xA7 : t.Kind == SqlKind.NChar ? 0xEF : 0xE7);
                     UShort(t.Length < 0 ? 0xFFFF : t.ByteLength);
                     Bytes(StandInServer.Collation);
                     break;
@@ -191,16 +191,16 @@ namespace SqlServerStandIn
             }
             switch (t.Kind)
             {
-                case K.Bit: Byte(1); Byte((bool)v ? 1 : 0); return;
-                case K.TinyInt: Byte(1); Byte((byte)v); return;
-                case K.SmallInt: Byte(2); UShort((short)v); return;
-                case K.Int: Byte(4); Int((int)v); return;
-                case K.BigInt: Byte(8); Long((long)v); return;
-                case K.Float: Byte(8); Bytes(BitConverter.GetBytes((double)v)); return;
-                case K.Real: Byte(4); Bytes(BitConverter.GetBytes((float)(double)v)); return;
-                case K.Money: { long m = (long)((decimal)v * 10000m); Byte(8); Int((int)(m >> 32)); Int((int)m); return; }
-                case K.SmallMoney: Byte(4); Int((int)((decimal)v * 10000m)); return;
-                case K.Decimal: case K.Numeric:
+                case SqlKind.Bit: Byte(1); Byte((bool)v ? 1 : 0); return;
+                case SqlKind.TinyInt: Byte(1); Byte((byte)v); return;
+                case SqlKind.SmallInt: Byte(2); UShort((short)v); return;
+                case SqlKind.Int: Byte(4); Int((int)v); return;
+                case SqlKind.BigInt: Byte(8); Long((long)v); return;
+                case SqlKind.Float: Byte(8); Bytes(BitConverter.GetBytes((double)v)); return;
+                case SqlKind.Real: Byte(4); Bytes(BitConverter.GetBytes((float)(double)v)); return;
+                case SqlKind.Money: { long m = (long)((decimal)v * 10000m); Byte(8); Int((int)(m >> 32)); Int((int)m); return; }
+                case SqlKind.SmallMoney: Byte(4); Int((int)((decimal)v * 10000m)); return;
+                case SqlKind.Decimal: case SqlKind.Numeric:
                     {
                         var bits = decimal.GetBits(Math.Abs((decimal)v));
                         var mantissa = (BigInteger)(uint)bits[2] << 64 | (BigInteger)(uint)bits[1] << 32 | (uint)bits[0];
@@ -212,21 +212,21 @@ namespace SqlServerStandIn
                         Bytes(bytes);
                         return;
                     }
-                case K.DateTime:
+                case SqlKind.DateTime:
                     {
                         var d = (DateTime)v;
                         long ticks = (long)Math.Round(d.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0));
                         Byte(8); Int((d.Date - new DateTime(1900, 1, 1)).Days); Int((int)ticks);
                         return;
                     }
-                case K.SmallDateTime:
+                case SqlKind.SmallDateTime:
                     {
                         var d = (DateTime)v;
                         Byte(4); UShort((d.Date - new DateTime(1900, 1, 1)).Days); UShort((int)d.TimeOfDay.TotalMinutes);
                         return;
                     }
-                case K.Date: Byte(3); Date((DateTime)v); return;
-                case K.DateTime2:
+                case SqlKind.Date: Byte(3); Date((DateTime)v); return;
+                case SqlKind.DateTime2:
                     {
                         var d = (DateTime)v;
                         int size = t.Scale <= 2 ? 3 : t.Scale <= 4 ? 4 : 5;
@@ -236,7 +236,7 @@ namespace SqlServerStandIn
                         Date(d);
                         return;
                     }
-                case K.UniqueIdentifier: Byte(16); Bytes(((Guid)v).ToByteArray()); return;
+                case SqlKind.UniqueIdentifier: Byte(16); Bytes(((Guid)v).ToByteArray()); return;
             }
             var data = v is byte[] b ? b : t.IsUnicode ? Encoding.Unicode.GetBytes((string)v) : Ansi.GetBytes((string)v);
             if (!plp) { UShort(data.Length); Bytes(data); return; }
@@ -286,23 +286,23 @@ namespace SqlServerStandIn
             byte[] collation = null;
             switch (token)
             {
-                case 0x26: size = Byte(); type = new SqlType(size == 1 ? K.TinyInt : size == 2 ? K.SmallInt : size == 4 ? K.Int : K.BigInt); break;
+                case 0x26: size = Byte(); type = new SqlType(size == 1 ? SqlKind.TinyInt : size == 2 ? SqlKind.SmallInt : size == 4 ? SqlKind.Int : SqlKind.BigInt); break;
                 case 0x68: Byte(); type = SqlType.Bit; break;
-                case 0x6D: size = Byte(); type = new SqlType(size == 4 ? K.Real : K.Float); break;
-                case 0x6E: size = Byte(); type = new SqlType(size == 4 ? K.SmallMoney : K.Money); break;
-                case 0x6F: size = Byte(); type = new SqlType(size == 4 ? K.SmallDateTime : K.DateTime); break;
-                case 0x24: Byte(); type = new SqlType(K.UniqueIdentifier); break;
-                case 0x6A: case 0x6C: Byte(); { int p = Byte(), s = Byte(); type = new SqlType(K.Decimal, 0, p, s); } break;
-                case 0x28: type = new SqlType(K.Date); break;
-                case 0x2A: type = new SqlType(K.DateTime2, 0, 0, Byte()); break;
+                case 0x6D: size = Byte(); type = new SqlType(size == 4 ? SqlKind.Real : SqlKind.Float); break;
+                case 0x6E: size = Byte(); type = new SqlType(size == 4 ? SqlKind.SmallMoney : SqlKind.Money); break;
+                case 0x6F: size = Byte(); type = new SqlType(size == 4 ? SqlKind.SmallDateTime : SqlKind.DateTime); break;
+                case 0x24: Byte(); type = new SqlType(SqlKind.UniqueIdentifier); break;
+                case 0x6A: case 0x6C: Byte(); { int p = Byte(), s = Byte(); type = new SqlType(SqlKind.Decimal, 0, p, s); } break;
+                case 0x28: type = new SqlType(SqlKind.Date); break;
+                case 0x2A: type = new SqlType(SqlKind.DateTime2, 0, 0, Byte()); break;
                 case 0xA7: case 0xAF: case 0xE7: case 0xEF:
                     size = UShort(); collation = Bytes(5);
                     bool unicode = token == 0xE7 || token == 0xEF;
-                    type = new SqlType(unicode ? K.NVarChar : K.VarChar, size == 0xFFFF ? -1 : unicode ? size / 2 : size);
+                    type = new SqlType(unicode ? SqlKind.NVarChar : SqlKind.VarChar, size == 0xFFFF ? -1 : unicode ? size / 2 : size);
                     break;
-                case 0xA5: case 0xAD: size = UShort(); type = new SqlType(K.VarBinary, size == 0xFFFF ? -1 : size); break;
-                case 0x23: case 0x63: Int(); collation = Bytes(5); type = new SqlType(token == 0x63 ? K.NVarChar : K.VarChar, -1); size = -2; break;
-                case 0x22: Int(); type = new SqlType(K.VarBinary, -1); size = -2; break;
+                case 0xA5: case 0xAD: size = UShort(); type = new SqlType(SqlKind.VarBinary, size == 0xFFFF ? -1 : size); break;
+                case 0x23: case 0x63: Int(); collation = Bytes(5); type = new SqlType(token == 0x63 ? SqlKind.NVarChar : SqlKind.VarChar, -1); size = -2; break;
+                case 0x22: Int(); type = new SqlType(SqlKind.VarBinary, -1); size = -2; break;
                 default: throw new SqlError(8009, "The stand-in does not read RPC parameters of TDS type 0x" + token.ToString("X2") + " (" + name + ").");
             }
             return (name, new Parameter { Type = type, Value = ReadValue(type, size, collation) });
@@ -324,20 +324,20 @@ namespace SqlServerStandIn
             raw = Bytes(length);
             switch (type.Kind)
             {
-                case K.TinyInt: return raw[0];
-                case K.SmallInt: return BitConverter.ToInt16(raw, 0);
-                case K.Int: return BitConverter.ToInt32(raw, 0);
-                case K.BigInt: return BitConverter.ToInt64(raw, 0);
-                case K.Bit: return raw[0] != 0;
-                case K.Real: return (double)BitConverter.ToSingle(raw, 0);
-                case K.Float: return BitConverter.ToDouble(raw, 0);
-                case K.SmallMoney: return BitConverter.ToInt32(raw, 0) / 10000m;
-                case K.Money: return ((long)BitConverter.ToInt32(raw, 0) << 32 | BitConverter.ToUInt32(raw, 4)) / 10000m;
-                case K.UniqueIdentifier: return new Guid(raw);
-                case K.SmallDateTime: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(raw, 0)).AddMinutes(BitConverter.ToUInt16(raw, 2));
-                case K.DateTime: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(raw, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(raw, 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                case K.Date: return DateTime.MinValue.AddDays(raw[0] | raw[1] << 8 | raw[2] << 16);
-                case K.DateTime2:
+                case SqlKind.TinyInt: return raw[0];
+                case SqlKind.SmallInt: return BitConverter.ToInt16(raw, 0);
+                case SqlKind.Int: return BitConverter.ToInt32(raw, 0);
+                case SqlKind.BigInt: return BitConverter.ToInt64(raw, 0);
+                case SqlKind.Bit: return raw[0] != 0;
+                case SqlKind.Real: return (double)BitConverter.ToSingle(raw, 0);
+                case SqlKind.Float: return BitConverter.ToDouble(raw, 0);
+                case SqlKind.SmallMoney: return BitConverter.ToInt32(raw, 0) / 10000m;
+                case SqlKind.Money: return ((long)BitConverter.ToInt32(raw, 0) << 32 | BitConverter.ToUInt32(raw, 4)) / 10000m;
+                case SqlKind.UniqueIdentifier: return new Guid(raw);
+                case SqlKind.SmallDateTime: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(raw, 0)).AddMinutes(BitConverter.ToUInt16(raw, 2));
+                case SqlKind.DateTime: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(raw, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(raw, 4) * (TimeSpan.TicksPerSecond / 300.0)));
+                case SqlKind.Date: return DateTime.MinValue.AddDays(raw[0] | raw[1] << 8 | raw[2] << 16);
+                case SqlKind.DateTime2:
                     {
                         var time = new byte[8];
                         Buffer.BlockCopy(raw, 0, time, 0, raw.Length - 3);

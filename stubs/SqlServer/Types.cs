@@ -7,30 +7,30 @@ using System.Text;
 
 namespace SqlServerStandIn
 {
-    internal enum K { Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Numeric, Money, SmallMoney, Float, Real, DateTime, SmallDateTime, Date, DateTime2, Char, VarChar, NChar, NVarChar, Text, NText, Binary, VarBinary, Image, UniqueIdentifier }
+    internal enum SqlKind { Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Numeric, Money, SmallMoney, Float, Real, DateTime, SmallDateTime, Date, DateTime2, Char, VarChar, NChar, NVarChar, Text, NText, Binary, VarBinary, Image, UniqueIdentifier }
 
     /// <summary>A SQL Server type: kind, length (characters or bytes, -1 = max), precision and scale.</summary>
     internal sealed class SqlType
     {
-        public readonly K Kind;
+        public readonly SqlKind Kind;
         public readonly int Length;
         public readonly byte Precision, Scale;
 
-        public SqlType(K kind, int length = 0, int precision = 0, int scale = 0)
+        public SqlType(SqlKind kind, int length = 0, int precision = 0, int scale = 0)
         {
             Kind = kind; Length = length; Precision = (byte)precision; Scale = (byte)scale;
         }
 
-        public static readonly SqlType Int = new SqlType(K.Int), SmallInt = new SqlType(K.SmallInt), Bit = new SqlType(K.Bit),
-            TinyInt = new SqlType(K.TinyInt), DateTime = new SqlType(K.DateTime), SysName = new SqlType(K.NVarChar, 128);
+        public static readonly SqlType Int = new SqlType(SqlKind.Int), SmallInt = new SqlType(SqlKind.SmallInt), Bit = new SqlType(SqlKind.Bit),
+            TinyInt = new SqlType(SqlKind.TinyInt), DateTime = new SqlType(SqlKind.DateTime), SysName = new SqlType(SqlKind.NVarChar, 128);
 
-        public string Name => Kind == K.UniqueIdentifier ? "uniqueidentifier" : Kind.ToString().ToLowerInvariant();
-        public bool IsString => Kind >= K.Char && Kind <= K.NText;
-        public bool IsUnicode => Kind == K.NChar || Kind == K.NVarChar || Kind == K.NText;
-        public bool IsBinary => Kind >= K.Binary && Kind <= K.Image;
-        public bool IsDate => Kind >= K.DateTime && Kind <= K.DateTime2;
-        public bool IsNumeric => Kind <= K.Real;
-        public bool IsExact => Kind <= K.SmallMoney;
+        public string Name => Kind == SqlKind.UniqueIdentifier ? "uniqueidentifier" : Kind.ToString().ToLowerInvariant();
+        public bool IsString => Kind >= SqlKind.Char && Kind <= SqlKind.NText;
+        public bool IsUnicode => Kind == SqlKind.NChar || Kind == SqlKind.NVarChar || Kind == SqlKind.NText;
+        public bool IsBinary => Kind >= SqlKind.Binary && Kind <= SqlKind.Image;
+        public bool IsDate => Kind >= SqlKind.DateTime && Kind <= SqlKind.DateTime2;
+        public bool IsNumeric => Kind <= SqlKind.Real;
+        public bool IsExact => Kind <= SqlKind.SmallMoney;
 
         /// <summary>Higher wins in implicit conversions (SQL Server's data type precedence).</summary>
         public int Precedence
@@ -39,12 +39,12 @@ namespace SqlServerStandIn
             {
                 switch (Kind)
                 {
-                    case K.DateTime2: return 30; case K.DateTime: return 29; case K.SmallDateTime: return 28; case K.Date: return 27;
-                    case K.Float: return 26; case K.Real: return 25; case K.Decimal: case K.Numeric: return 24;
-                    case K.Money: return 23; case K.SmallMoney: return 22; case K.BigInt: return 21; case K.Int: return 20;
-                    case K.SmallInt: return 19; case K.TinyInt: return 18; case K.Bit: return 17; case K.NText: return 16;
-                    case K.Text: return 15; case K.Image: return 14; case K.UniqueIdentifier: return 13; case K.NVarChar: return 12;
-                    case K.NChar: return 11; case K.VarChar: return 10; case K.Char: return 9; case K.VarBinary: return 8;
+                    case SqlKind.DateTime2: return 30; case SqlKind.DateTime: return 29; case SqlKind.SmallDateTime: return 28; case SqlKind.Date: return 27;
+                    case SqlKind.Float: return 26; case SqlKind.Real: return 25; case SqlKind.Decimal: case SqlKind.Numeric: return 24;
+                    case SqlKind.Money: return 23; case SqlKind.SmallMoney: return 22; case SqlKind.BigInt: return 21; case SqlKind.Int: return 20;
+                    case SqlKind.SmallInt: return 19; case SqlKind.TinyInt: return 18; case SqlKind.Bit: return 17; case SqlKind.NText: return 16;
+                    case SqlKind.Text: return 15; case SqlKind.Image: return 14; case SqlKind.UniqueIdentifier: return 13; case SqlKind.NVarChar: return 12;
+                    case SqlKind.NChar: return 11; case SqlKind.VarChar: return 10; case SqlKind.Char: return 9; case SqlKind.VarBinary: return 8;
                     default: return 7;
                 }
             }
@@ -57,13 +57,13 @@ namespace SqlServerStandIn
             {
                 switch (Kind)
                 {
-                    case K.Bit: case K.TinyInt: return 1;
-                    case K.SmallInt: return 2;
-                    case K.Int: case K.Real: case K.SmallMoney: case K.SmallDateTime: return 4;
-                    case K.BigInt: case K.Float: case K.Money: case K.DateTime: case K.DateTime2: return 8;
-                    case K.Date: return 3;
-                    case K.Decimal: case K.Numeric: return Precision <= 9 ? 5 : Precision <= 19 ? 9 : Precision <= 28 ? 13 : 17;
-                    case K.UniqueIdentifier: case K.Text: case K.NText: case K.Image: return 16;
+                    case SqlKind.Bit: case SqlKind.TinyInt: return 1;
+                    case SqlKind.SmallInt: return 2;
+                    case SqlKind.Int: case SqlKind.Real: case SqlKind.SmallMoney: case SqlKind.SmallDateTime: return 4;
+                    case SqlKind.BigInt: case SqlKind.Float: case SqlKind.Money: case SqlKind.DateTime: case SqlKind.DateTime2: return 8;
+                    case SqlKind.Date: return 3;
+                    case SqlKind.Decimal: case SqlKind.Numeric: return Precision <= 9 ? 5 : Precision <= 19 ? 9 : Precision <= 28 ? 13 : 17;
+                    case SqlKind.UniqueIdentifier: case SqlKind.Text: case SqlKind.NText: case SqlKind.Image: return 16;
                     default: return Length < 0 ? -1 : IsUnicode ? Length * 2 : Length;
                 }
             }
@@ -71,8 +71,8 @@ namespace SqlServerStandIn
 
         public override string ToString()
         {
-            if (Kind == K.Decimal || Kind == K.Numeric) return Name + "(" + Precision + "," + Scale + ")";
-            if ((IsString || IsBinary) && Kind != K.Text && Kind != K.NText && Kind != K.Image)
+            if (Kind == SqlKind.Decimal || Kind == SqlKind.Numeric) return Name + "(" + Precision + "," + Scale + ")";
+            if ((IsString || IsBinary) && Kind != SqlKind.Text && Kind != SqlKind.NText && Kind != SqlKind.Image)
                 return Name + "(" + (Length < 0 ? "max" : Length.ToString(CultureInfo.InvariantCulture)) + ")";
             return Name;
         }
@@ -80,22 +80,22 @@ namespace SqlServerStandIn
         /// <summary>A type by its T-SQL name and parameters (null when the name is not a type the stand-in keeps).</summary>
         public static SqlType Parse(string name, int[] args, bool inConvert)
         {
-            K kind;
+            SqlKind kind;
             switch (name.ToLowerInvariant())
             {
-                case "integer": kind = K.Int; break;
-                case "uniqueidentifier": kind = K.UniqueIdentifier; break;
+                case "integer": kind = SqlKind.Int; break;
+                case "uniqueidentifier": kind = SqlKind.UniqueIdentifier; break;
                 case "sysname": return SysName;
                 default: if (!Enum.TryParse(name, true, out kind) || name.All(char.IsDigit)) return null; break;
             }
             int a0 = args.Length > 0 ? args[0] : int.MinValue, a1 = args.Length > 1 ? args[1] : 0;
             switch (kind)
             {
-                case K.Decimal: case K.Numeric: return new SqlType(kind, 0, a0 == int.MinValue ? 18 : a0, a1);
-                case K.DateTime2: return new SqlType(kind, 0, 0, a0 == int.MinValue ? 7 : a0);
-                case K.Char: case K.VarChar: case K.NChar: case K.NVarChar: case K.Binary: case K.VarBinary:
+                case SqlKind.Decimal: case SqlKind.Numeric: return new SqlType(kind, 0, a0 == int.MinValue ? 18 : a0, a1);
+                case SqlKind.DateTime2: return new SqlType(kind, 0, 0, a0 == int.MinValue ? 7 : a0);
+                case SqlKind.Char: case SqlKind.VarChar: case SqlKind.NChar: case SqlKind.NVarChar: case SqlKind.Binary: case SqlKind.VarBinary:
                     return new SqlType(kind, a0 != int.MinValue ? a0 : inConvert ? 30 : 1);
-                case K.Text: case K.NText: case K.Image: return new SqlType(kind, -1);
+                case SqlKind.Text: case SqlKind.NText: case SqlKind.Image: return new SqlType(kind, -1);
                 default: return new SqlType(kind);
             }
         }
@@ -155,13 +155,13 @@ namespace SqlServerStandIn
                 case byte _: return SqlType.TinyInt;
                 case short _: return SqlType.SmallInt;
                 case int _: return SqlType.Int;
-                case long _: return new SqlType(K.BigInt);
-                case decimal _: return new SqlType(K.Decimal, 0, 38, 10);
-                case double _: return new SqlType(K.Float);
-                case DateTime _: return new SqlType(K.DateTime2, 0, 0, 7);
-                case Guid _: return new SqlType(K.UniqueIdentifier);
-                case byte[] _: return new SqlType(K.VarBinary, -1);
-                default: return new SqlType(K.NVarChar, -1);
+                case long _: return new SqlType(SqlKind.BigInt);
+                case decimal _: return new SqlType(SqlKind.Decimal, 0, 38, 10);
+                case double _: return new SqlType(SqlKind.Float);
+                case DateTime _: return new SqlType(SqlKind.DateTime2, 0, 0, 7);
+                case Guid _: return new SqlType(SqlKind.UniqueIdentifier);
+                case byte[] _: return new SqlType(SqlKind.VarBinary, -1);
+                default: return new SqlType(SqlKind.NVarChar, -1);
             }
         }
 
@@ -173,43 +173,43 @@ namespace SqlServerStandIn
             {
                 switch (t.Kind)
                 {
-                    case K.Bit:
+                    case SqlKind.Bit:
                         if (v is string s0) return s0.Trim() == "1" || s0.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
                         return System.Convert.ToDecimal(v is bool b0 ? (b0 ? 1 : 0) : v) != 0;
-                    case K.TinyInt: return System.Convert.ToByte(Integral(v));
-                    case K.SmallInt: return System.Convert.ToInt16(Integral(v));
-                    case K.Int: return System.Convert.ToInt32(Integral(v));
-                    case K.BigInt: return System.Convert.ToInt64(Integral(v));
-                    case K.Decimal: case K.Numeric: case K.Money: case K.SmallMoney:
+                    case SqlKind.TinyInt: return System.Convert.ToByte(Integral(v));
+                    case SqlKind.SmallInt: return System.Convert.ToInt16(Integral(v));
+                    case SqlKind.Int: return System.Convert.ToInt32(Integral(v));
+                    case SqlKind.BigInt: return System.Convert.ToInt64(Integral(v));
+                    case SqlKind.Decimal: case SqlKind.Numeric: case SqlKind.Money: case SqlKind.SmallMoney:
                         {
                             decimal d = v is string s1 ? decimal.Parse(s1.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture)
                                 : v is bool b1 ? (b1 ? 1 : 0) : System.Convert.ToDecimal(v, CultureInfo.InvariantCulture);
                             if (forCompare) return d;
-                            return Math.Round(d, t.Kind == K.Money || t.Kind == K.SmallMoney ? 4 : t.Scale, MidpointRounding.AwayFromZero);
+                            return Math.Round(d, t.Kind == SqlKind.Money || t.Kind == SqlKind.SmallMoney ? 4 : t.Scale, MidpointRounding.AwayFromZero);
                         }
-                    case K.Float: case K.Real:
+                    case SqlKind.Float: case SqlKind.Real:
                         return v is string s2 ? double.Parse(s2.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture)
                             : System.Convert.ToDouble(v is bool b2 ? (b2 ? 1 : 0) : v, CultureInfo.InvariantCulture);
-                    case K.DateTime: case K.SmallDateTime: case K.Date: case K.DateTime2:
+                    case SqlKind.DateTime: case SqlKind.SmallDateTime: case SqlKind.Date: case SqlKind.DateTime2:
                         {
                             DateTime d = v is string s3 ? ParseDate(s3) : v is DateTime dt ? dt
                                 : new DateTime(1900, 1, 1).AddDays(System.Convert.ToDouble(v, CultureInfo.InvariantCulture));
                             if (forCompare) return d;
-                            if (t.Kind == K.Date) return d.Date;
-                            if (t.Kind == K.SmallDateTime) return new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0).AddMinutes(d.Second >= 30 ? 1 : 0);
-                            if (t.Kind == K.DateTime) return d.Date.AddTicks((long)Math.Round(d.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0)) * TimeSpan.TicksPerSecond / 300);
+                            if (t.Kind == SqlKind.Date) return d.Date;
+                            if (t.Kind == SqlKind.SmallDateTime) return new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0).AddMinutes(d.Second >= 30 ? 1 : 0);
+                            if (t.Kind == SqlKind.DateTime) return d.Date.AddTicks((long)Math.Round(d.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0)) * TimeSpan.TicksPerSecond / 300);
                             return d;
                         }
-                    case K.UniqueIdentifier:
+                    case SqlKind.UniqueIdentifier:
                         if (v is Guid) return v;
                         if (v is byte[] gb) return new Guid(gb);
                         return Guid.Parse(((string)v).Trim().Trim('{', '}'));
-                    case K.Binary: case K.VarBinary: case K.Image:
+                    case SqlKind.Binary: case SqlKind.VarBinary: case SqlKind.Image:
                         {
                             byte[] bytes = v is byte[] bb ? bb : v is string sb ? Encoding.GetEncoding(1253).GetBytes(sb)
                                 : ((Guid)v).ToByteArray();
                             if (t.Length > 0 && bytes.Length > t.Length) bytes = bytes.Take(t.Length).ToArray();
-                            if (t.Kind == K.Binary && !forCompare && bytes.Length < t.Length) Array.Resize(ref bytes, t.Length);
+                            if (t.Kind == SqlKind.Binary && !forCompare && bytes.Length < t.Length) Array.Resize(ref bytes, t.Length);
                             return bytes;
                         }
                     default:
@@ -217,7 +217,7 @@ namespace SqlServerStandIn
                             string s = Text(v);
                             if (forCompare) return s;
                             if (t.Length > 0 && s.Length > t.Length) s = s.Substring(0, t.Length);
-                            if ((t.Kind == K.Char || t.Kind == K.NChar) && s.Length < t.Length) s = s.PadRight(t.Length);
+                            if ((t.Kind == SqlKind.Char || t.Kind == SqlKind.NChar) && s.Length < t.Length) s = s.PadRight(t.Length);
                             return s;
                         }
                 }
@@ -226,7 +226,7 @@ namespace SqlServerStandIn
             {
                 string what = v is string ? (TypeOf(v).IsUnicode ? "nvarchar" : "varchar") + " value '" + v + "'" : TypeOf(v).Name + " value '" + Text(v) + "'";
                 if (t.IsDate) throw new SqlError(241, "Conversion failed when converting date and/or time from character string.");
-                if (t.Kind == K.UniqueIdentifier) throw new SqlError(8169, "Conversion failed when converting from a character string to uniqueidentifier.");
+                if (t.Kind == SqlKind.UniqueIdentifier) throw new SqlError(8169, "Conversion failed when converting from a character string to uniqueidentifier.");
                 if (ex is OverflowException) throw new SqlError(8115, "Arithmetic overflow error converting " + TypeOf(v).Name + " to data type " + t.Name + ".");
                 throw new SqlError(245, "Conversion failed when converting the " + what + " to data type " + t.Name + ".");
             }
