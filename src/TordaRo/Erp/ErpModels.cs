@@ -57,7 +57,7 @@ namespace TordaRo.Erp
 
         public static readonly IReadOnlyDictionary<string, (string current, string old)> ByAfm = new Dictionary<string, (string current, string old)>
         {
-            { "997478553", ("96", null) },
+            { EopyyAfm, ("96", null) },
             { "090020695", ("16", "17") },
             { "094079101", ("22", "15") },
             { "090001379", ("27", "43") },

@@ -85,7 +85,7 @@ namespace TordaRo.Erp.Selvitor
             { "CashExtras", "InvoiceImagesCompressed", "SocialInsurances", "Customer", "Transactions", "Invoices" };
 
         /// <summary>AFM of EOPYY.</summary>
-        private const string EopyyAfm = "997478553";
+        private const string EopyyAfm = FundCodes.EopyyAfm;
 
         private static IReadOnlyDictionary<string, (string Code, string FykCode)> FundByAfm
         {
